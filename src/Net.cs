@@ -593,7 +593,7 @@ namespace LanternPeddler
         }
 
         // The host tells the other clients, one send each.
-        static void ToAll(string msg, Action<BinaryWriter> body)
+        internal static void ToAll(string msg, Action<BinaryWriter> body)
         {
             NetworkManager net = NetworkManager.Singleton;
             if (net == null || !net.IsServer)
@@ -885,7 +885,7 @@ namespace LanternPeddler
             }
         }
 
-        static void Send(string name, ulong to, Action<BinaryWriter> body)
+        internal static void Send(string name, ulong to, Action<BinaryWriter> body)
         {
             NetworkManager net = NetworkManager.Singleton;
             if (net == null || net.CustomMessagingManager == null)
@@ -902,7 +902,7 @@ namespace LanternPeddler
             net.CustomMessagingManager.SendNamedMessage(name, to, w, NetworkDelivery.ReliableSequenced);
         }
 
-        static BinaryReader Read(FastBufferReader r)
+        internal static BinaryReader Read(FastBufferReader r)
         {
             byte[] len = new byte[4];
             r.ReadBytesSafe(ref len, 4);

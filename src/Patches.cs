@@ -142,7 +142,7 @@ namespace LanternPeddler
             {
                 var pos = spots[UnityEngine.Random.Range(0, spots.Count)];
                 if (!NavMesh.SamplePosition(pos, out var hit, t < 40 ? 3f : 8f, NavMesh.AllAreas)) continue;
-                Peddler.SpawnItem(Plugin.GemItem, hit.position + Vector3.up * 0.4f, gift: true);
+                Peddler.SpawnItem(Plugin.GemItem, hit.position + Vector3.up * 0.4f, inFactory: true);
                 added++;
             }
             if (added > 0) Plugin.Log.LogInfo("Placed " + added + " extra Green Gems inside (" + (have + added) + " in total).");
@@ -358,7 +358,7 @@ namespace LanternPeddler
                     best = spot; break;
                 }
                 // The gift flag follows whether the player is inside the facility.
-                Peddler.SpawnItem(Plugin.PipeItem, best + Vector3.up * 0.15f, gift: me.isInsideFactory);
+                Peddler.SpawnItem(Plugin.PipeItem, best + Vector3.up * 0.15f, inFactory: me.isInsideFactory);
                 Plugin.Log.LogInfo("Pitch Pipe placed " + Vector3.Distance(best, me.transform.position).ToString("0.0") + " m from you.");
                 return true;
             }

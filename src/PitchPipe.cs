@@ -58,7 +58,7 @@ internal class PitchPipe : WareItem
 
     protected override void BuildModel(Transform m)
     {
-        Art.Box(m, "Body", new Vector3(0f, .025f, .15f), new Vector3(.034f, .034f, .3f), new Color(.93f, .72f, .42f), shadow: .4f);
+        Art.Box(m, "Body", new Vector3(0f, .025f, .15f), new Vector3(.034f, .034f, .3f), new Color(.93f, .72f, .42f), smooth: .4f);
     }
 
     public override void Start()
