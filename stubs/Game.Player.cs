@@ -123,51 +123,51 @@ namespace GameNetcodeStuff
 
         /// <summary>Left click: uses the held item.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ActivateItem_performed(CallbackContext context)
+        public void ActivateItem_performed(InputAction.CallbackContext context)
         {
             if (Blocked || currentlyHeldObjectServer == null || currentlyHeldObjectServer.itemProperties == null) return;
             currentlyHeldObjectServer.UseItemOnClient(true);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ActivateItem_canceled(CallbackContext context)
+        public void ActivateItem_canceled(InputAction.CallbackContext context)
         {
             if (Blocked || currentlyHeldObjectServer == null || !currentlyHeldObjectServer.itemProperties.holdButtonUse) return;
             currentlyHeldObjectServer.UseItemOnClient(false);
         }
         /// <summary>E: interacts with the trigger in reach, else grabs the item in reach.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Interact_performed(CallbackContext context)
+        public void Interact_performed(InputAction.CallbackContext context)
         {
             if (Blocked || disableInteract) return;
             if (hoveringOverTrigger != null && hoveringOverTrigger.interactable) { hoveringOverTrigger.Interact(transform); return; }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ItemSecondaryUse_performed(CallbackContext context)
+        public void ItemSecondaryUse_performed(InputAction.CallbackContext context)
         {
             if (Blocked || currentlyHeldObjectServer == null || !currentlyHeldObjectServer.itemProperties.syncInteractLRFunction) return;
             currentlyHeldObjectServer.InteractLeftRightOnClient(false);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ItemTertiaryUse_performed(CallbackContext context)
+        public void ItemTertiaryUse_performed(InputAction.CallbackContext context)
         {
             if (Blocked || currentlyHeldObjectServer == null || !currentlyHeldObjectServer.itemProperties.syncInteractLRFunction) return;
             currentlyHeldObjectServer.InteractLeftRightOnClient(true);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void QEItemInteract_performed(CallbackContext context) { }
+        public void QEItemInteract_performed(InputAction.CallbackContext context) { }
         /// <summary>The scroll wheel: the next slot (the host picks the slot through SwitchToItemSlot).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SwitchItem_performed(CallbackContext context) { if (!Blocked) SwitchToItemSlot((currentItemSlot + 1) % ItemSlots.Length); }
+        public void SwitchItem_performed(InputAction.CallbackContext context) { if (!Blocked) SwitchToItemSlot((currentItemSlot + 1) % ItemSlots.Length); }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Discard_performed(CallbackContext context) { if (!Blocked && currentlyHeldObjectServer != null) Drop(currentItemSlot, transform.position + transform.forward * .5f); }
+        public void Discard_performed(InputAction.CallbackContext context) { if (!Blocked && currentlyHeldObjectServer != null) Drop(currentItemSlot, transform.position + transform.forward * .5f); }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Jump_performed(CallbackContext context) { }
+        public void Jump_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Crouch_performed(CallbackContext context) { if (!Blocked) Crouch(!isCrouching); }
+        public void Crouch_performed(InputAction.CallbackContext context) { if (!Blocked) Crouch(!isCrouching); }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OpenMenu_performed(CallbackContext context) { }
+        public void OpenMenu_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void InspectItem_performed(CallbackContext context) { }
+        public void InspectItem_performed(InputAction.CallbackContext context) { }
 
         public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
         {

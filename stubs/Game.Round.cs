@@ -121,7 +121,7 @@ public class HUDManager : NetworkBehaviour
 
     /// <summary>The chat box's submit: the text goes to the chat and the field is cleared.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SubmitChat_performed(UnityEngine.InputSystem.CallbackContext context)
+    public void SubmitChat_performed(UnityEngine.InputSystem.InputAction.CallbackContext context)
     {
         var text = chatTextField.text;
         if (!string.IsNullOrEmpty(text))

@@ -53,7 +53,8 @@ namespace UnityEngine.InputSystem
         public readonly List<InputBinding> bindings = new();
         internal int pressedFrame = -1;
         public InputAction(string name, string binding) { this.name = name; bindings.Add(new InputBinding { path = binding }); }
-        public bool WasPressedThisFrame() => pressedFrame == Time.frameCount;
+        public struct CallbackContext { }
+            public bool WasPressedThisFrame() => pressedFrame == Time.frameCount;
         public bool IsPressed() => WasPressedThisFrame();
         /// <summary>The host presses it for the next frame.</summary>
         public void Press() => pressedFrame = Time.frameCount + 1;
@@ -70,7 +71,6 @@ namespace UnityEngine.InputSystem
         public static string GetBindingDisplayString(this InputAction a, int index) =>
             a.bindings[index].path.Substring(a.bindings[index].path.LastIndexOf('/') + 1).ToUpperInvariant();
     }
-    public struct CallbackContext { }
 }
 
 namespace UnityEngine.UI
