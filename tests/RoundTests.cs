@@ -120,6 +120,10 @@ public class RoundTests
         g.Land();
         g.Chat("/angel");
         Assert.True(Tipped("It only walks the facility. Go inside first."));
+        g.Go(new Vector3(300f, 0f, 300f));
+        g.Chat("/peddler");
+        Assert.True(Tipped("No room for him here."));
+        g.Go(Vector3.zero);
         g.Chat("/peddler");
         Assert.Single(Peddler.All);
         g.Chat("/choir");
