@@ -38,7 +38,7 @@ namespace LanternPeddler
             catch (Exception e) { Plugin.Log.LogWarning("Asset bundle error: " + e.Message); }
             // This runs after the bundle, even when the bundle is missing or failed. Player wav
             // files therefore overwrite bundle clips with the same lowercase name.
-            LoadVoiceFolder();
+            finally { LoadVoiceFolder(); }
         }
 
         private static void LoadVoiceFolder()

@@ -172,11 +172,15 @@ namespace LanternPeddler
                 m = new GameObject("Model");
                 m.transform.SetParent(transform, false);
                 Art.Box(m.transform, "Body", new Vector3(0f, 1.2f, 0f), new Vector3(0.35f, 2.2f, 0.25f), new Color(0.2f, 0.2f, 0.22f), 0f, 0.25f, default);
+                // The heads hang from a neck, so the disguise can wear them too.
+                Transform neck = new GameObject("Neck").transform;
+                neck.SetParent(m.transform, false);
+                neck.localPosition = new Vector3(0f, 2.45f, 0f);
                 for (int h = 0; h < 3; h++)
                 {
                     Transform head = new GameObject("Head" + h).transform;
-                    head.SetParent(m.transform, false);
-                    head.localPosition = new Vector3((h - 1) * 0.28f, 2.6f + (h == 1 ? 0.15f : 0f), 0.2f);
+                    head.SetParent(neck, false);
+                    head.localPosition = new Vector3((h - 1) * 0.28f, 0.15f + (h == 1 ? 0.15f : 0f), 0.2f);
                     Art.Box(head, "Skull", Vector3.zero, new Vector3(0.2f, 0.28f, 0.2f), new Color(0.75f, 0.72f, 0.65f), 0f, 0.25f, default);
                     Transform mo = Art.Box(head, "Mouth" + h, new Vector3(0f, -0.05f, 0.1f), new Vector3(0.07f, 0.12f, 0.02f), Color.black, 0f, 0.25f, default);
                 }
@@ -1099,7 +1103,7 @@ namespace LanternPeddler
                 // For example, at level 0.45 the camera shakes about every 1.04 s, and at level 1
                 // every 0.35 s.
                 _nextShake = Time.time + Mathf.Lerp(1.6f, 0.35f, Level);
-                try { HUDManager.Instance.ShakeCamera(Level > 0.8f ? ScreenShakeType.Small : ScreenShakeType.Big); } catch { }
+                try { HUDManager.Instance.ShakeCamera(Level > 0.8f ? ScreenShakeType.Big : ScreenShakeType.Small); } catch { }
             }
         }
 

@@ -11,20 +11,14 @@ internal class ChoirHead : MonoBehaviour, IHittable
     internal int Index;
 
     /// <summary>
-    /// A negative Index stands for a head with no fixed slot, so the hit goes to the first of heads
-    /// 1 and 2 whose bit (2 or 4) is clear in Silenced. When both are set, the hit is taken and
-    /// nothing is sent.
+    /// A negative Index is the body: the hit goes to the head nearest the hitter's line of sight, or
+    /// to none (it only wakes the Choir). One blow from one player is counted once.
     /// </summary>
     bool IHittable.Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit, bool playHitSFX, int hitID)
     {
         if (Owner == null) return true;
-        int part = Index;
-        if (part < 0)
-        {
-            if ((Owner.Silenced & 2) == 0) part = 1;
-            else if ((Owner.Silenced & 4) == 0) part = 2;
-            else return true;
-        }
+        if (!Owner.AcceptHit(playerWhoHit)) return true;
+        int part = Owner.AimedHead(playerWhoHit, Index);
         // The server applies the hit itself, and a client asks the server to apply it. Either way
         // the weapon is told it landed.
         if (Owner.IsServer) Owner.HitHead(part);

@@ -71,6 +71,7 @@ namespace StandIn
             MakeEnemy("Crawler", typeof(CrawlerAI), 5f, true, false);
             MakeEnemy("Girl", typeof(DressGirlAI), 4f, false, false);
             MakeEnemy("Manticoil", typeof(DoublewingAI), 4f, true, true);
+            MakeEnemy("Masked", typeof(MaskedPlayerEnemy), 3.5f, true, false);
 
             var hudGo = new GameObject("Systems");
             hudGo.AddComponent<HUDManager>();
