@@ -65,8 +65,11 @@ static class Commands
             case "q": me.ItemSecondaryUse_performed(default); break;
             case "e": me.ItemTertiaryUse_performed(default); break;
             case "drop": me.Discard_performed(default); break;
-            case "interact": Press(game, "e"); break;
-            case "key": Press(game, a[0].ToLowerInvariant()); break;
+            case "interact": game.Press("e"); break;
+            case "key":
+                if (a.Length == 0 || a[0].ToLowerInvariant() is not ("e" or "esc" or "tab")) { Console.WriteLine("Keys: e, esc, tab."); return true; }
+                game.Press(a[0].ToLowerInvariant());
+                break;
             case "screen":
                 string last = null;
                 foreach (var d in GUI.LastFrame.Where(d => !string.IsNullOrEmpty(d.Text) || d.Kind == "button"))
@@ -77,17 +80,8 @@ static class Commands
                 }
                 if (GUI.LastFrame.Count == 0) Console.WriteLine("  (nothing on screen)");
                 return true;
-            case "click":
-                GUI.Inject(EventType.MouseDown, new Vector2(F(a[0]), F(a[1])));
-                GUI.Inject(EventType.MouseUp, new Vector2(F(a[0]), F(a[1])));
-                break;
-            case "drag":
-                GUI.Inject(EventType.MouseDown, new Vector2(F(a[0]), F(a[1])));
-                game.Run(Time.Step);
-                GUI.Inject(EventType.MouseDrag, new Vector2(F(a[2]), F(a[3])));
-                game.Run(Time.Step);
-                GUI.Inject(EventType.MouseUp, new Vector2(F(a[2]), F(a[3])));
-                break;
+            case "click": game.Click(new Vector2(F(a[0]), F(a[1]))); break;
+            case "drag": game.Drag(new Vector2(F(a[0]), F(a[1])), new Vector2(F(a[2]), F(a[3]))); break;
             case "hit": Console.WriteLine(game.Hit(rest) ? "You swing your shovel at the " + rest + "." : "Nothing called " + rest + " to hit here."); break;
             case "spawn": Console.WriteLine(game.Spawn(rest) is { } e ? "A " + e.enemyType.enemyName + " appears." : "No creature called " + rest + "."); break;
             case "die": game.Players[int.Parse(a[0])].KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown); break;
@@ -95,22 +89,5 @@ static class Commands
         }
         game.Run(Time.Step);
         return true;
-    }
-
-    static void Press(Game game, string key)
-    {
-        var kb = Keyboard.current;
-        switch (key)
-        {
-            case "e":
-                kb.Press(kb.eKey);
-                IngamePlayerSettings.Instance.playerInput.actions.FindAction("Interact").Press();
-                game.Run(Time.Step);
-                game.Me.Interact_performed(default);
-                return;
-            case "esc": kb.Press(kb.escapeKey); break;
-            case "tab": kb.Press(kb.tabKey); break;
-            default: Console.WriteLine("Keys: e, esc, tab."); break;
-        }
     }
 }

@@ -523,9 +523,6 @@ namespace LanternPeddler
             // a step sound at each footfall, sometimes with a jingle
             if (moving > 0.3f && Mathf.Sign(prevSin) != Mathf.Sign(sin))
             {
-                // Step() flips _stepSide again, so the two flips cancel and each footstep plays at
-                // the same pitch.
-                _stepSide = !_stepSide;
                 Step(brisk);
             }
 
@@ -566,12 +563,10 @@ namespace LanternPeddler
         private void Ambience(bool greeting)
         {
             // one crackle loop, parented to the lantern light
-            if (_flameSrc == null)
+            // With no clip there is no crackle, but the greet check below still runs.
+            var clip = _flameSrc == null ? Bundle.Clip("flame_loop") : null;
+            if (clip != null)
             {
-                var clip = Bundle.Clip("flame_loop");
-                // With no clip it returns before the greet check below, so the greeting sound and
-                // _greeted are never updated.
-                if (clip == null) return;
                 var host = new GameObject("LanternCrackle");
                 host.transform.SetParent(_lampLight != null ? _lampLight.transform : transform, false);
                 if (_lampLight == null) host.transform.localPosition = new Vector3(0f, 1.9f, 0f);
@@ -612,10 +607,6 @@ namespace LanternPeddler
 
         private void Think()
         {
-            // Nothing runs until the agent is on the NavMesh. This also holds a pending despawn
-            // from Leaving.
-            if (_agent == null || !_agent.isOnNavMesh) return;
-
             if (Leaving)
             {
                 if (Time.time >= _leaveAt)
@@ -635,6 +626,9 @@ namespace LanternPeddler
                 var ghost = GhostAbout();
                 if (ghost != null) { ScaredOff(ghost); return; }
             }
+
+            // Nothing else runs until the agent is on the NavMesh.
+            if (_agent == null || !_agent.isOnNavMesh) return;
 
             if (_mode == Mode.Flee)
             {
@@ -812,9 +806,9 @@ namespace LanternPeddler
             if (spots.Count == 0)
                 foreach (var n in Nodes(false))
                     if (n != null) spots.Add(n.transform.position);
-            // Spots within 15 m are dropped only while more than 3 are left. Because the count
-            // shrinks during RemoveAll, a few near spots can remain.
-            spots.RemoveAll(v => Vector3.Distance(v, transform.position) < 15f && spots.Count > 3);
+            // Spots within 15 m are dropped only while more than 3 are left.
+            for (int i = spots.Count - 1; i >= 0 && spots.Count > 3; i--)
+                if (Vector3.Distance(spots[i], transform.position) < 15f) spots.RemoveAt(i);
             for (int tries = 0; tries < 20 && spots.Count > 0; tries++)
             {
                 if (!NavMesh.SamplePosition(spots[UnityEngine.Random.Range(0, spots.Count)], out var hit, 3f, NavMesh.AllAreas)) continue;
@@ -941,8 +935,7 @@ namespace LanternPeddler
             _mode = Mode.Flee;
             _leaveAt = Time.time + 6f;
             Net.SendFx(this, 2);
-            // Off the NavMesh he just despawns after 1.5 s. Think also waits for the agent to be
-            // on the mesh.
+            // Off the NavMesh he just despawns after 1.5 s.
             if (_agent == null || !_agent.isOnNavMesh) { _leaveAt = Time.time + 1.5f; return; }
             _agent.isStopped = false;
             _agent.updateRotation = true;

@@ -236,7 +236,7 @@ namespace StandIn
             NavMesh.Clear();
             NavMesh.AddFloor(new Vector3(-80f, 0f, -80f), new Vector3(80f, 0f, 80f));
             var outside = new List<GameObject>();
-            foreach (var p in new[] { new Vector3(-40, 0, -30), new Vector3(40, 0, -30), new Vector3(-45, 0, 30), new Vector3(45, 0, 35), new Vector3(-20, 0, 50), new Vector3(25, 0, -55) })
+            foreach (var p in new[] { new Vector3(-40, 0, -30), new Vector3(40, 0, -30), new Vector3(-45, 0, 30), new Vector3(45, 0, 35), new Vector3(-20, 0, 50), new Vector3(25, 0, -55), new Vector3(-60, 0, 0), new Vector3(60, 0, 0) })
                 outside.Add(Node(p, "OutsideAINode"));
             rm.outsideAINodes = outside.ToArray();
             rm.insideAINodes = Array.Empty<GameObject>();
@@ -256,7 +256,7 @@ namespace StandIn
             var outDoor = Thing<EntranceTeleport>("Main entrance", MainEntrance);
             var inDoor = Thing<EntranceTeleport>("Main entrance (inside)", InsideEntrance);
             inDoor.isEntranceToBuilding = false;
-            outDoor.entrancePoint = inDoor.transform; inDoor.entrancePoint = outDoor.transform;
+            outDoor.entrancePoint = outDoor.transform; inDoor.entrancePoint = inDoor.transform;   // each door's own side
             Thing<DoorLock>("Locked door", new Vector3(20f, -200f, 0f)).isLocked = true;
             Thing<DoorLock>("Door", new Vector3(-20f, -200f, 0f));
             Thing<TerminalAccessibleObject>("Big door", new Vector3(0f, -200f, 20f)).isBigDoor = true;
@@ -441,5 +441,37 @@ namespace StandIn
 
         /// <summary>A message from client `from` to the host, handed to the host's handler as if it came over the wire.</summary>
         public bool FromClient(ulong from, string name, byte[] bytes) => Net.CustomMessagingManager.Deliver(name, from, bytes);
+
+        /// <summary>A key pressed for one frame (e, esc or tab); E also fires the Interact action, as input
+        /// does before the frame's Update, on what is in reach.</summary>
+        public void Press(string key)
+        {
+            var kb = Keyboard.current;
+            kb.Press(key == "e" ? kb.eKey : key == "esc" ? kb.escapeKey : kb.tabKey);
+            if (key == "e")
+            {
+                IngamePlayerSettings.Instance.playerInput.actions.FindAction("Interact").Press();
+                Hover();
+                Me.Interact_performed(default);
+            }
+            Run(Time.Step);
+        }
+
+        /// <summary>A left click at a spot on the screen (reaches the next frame's OnGUI).</summary>
+        public void Click(Vector2 at)
+        {
+            GUI.Inject(EventType.MouseDown, at);
+            GUI.Inject(EventType.MouseUp, at);
+        }
+
+        /// <summary>A left-button drag from one spot to another, a frame apart; the release reaches the next frame.</summary>
+        public void Drag(Vector2 from, Vector2 to)
+        {
+            GUI.Inject(EventType.MouseDown, from);
+            Run(Time.Step);
+            GUI.Inject(EventType.MouseDrag, to);
+            Run(Time.Step);
+            GUI.Inject(EventType.MouseUp, to);
+        }
     }
 }
