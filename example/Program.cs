@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using StandIn;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 var dir = AppContext.BaseDirectory;
 var seed = args.Length > 1 && args[0] == "--seed" ? int.Parse(args[1]) : Environment.TickCount;

@@ -333,7 +333,7 @@ public class PeddlerTests
     [Fact]
     public void A_hostile_creature_hunts_and_bites_him_and_he_swings_back() => Run(() =>
     {
-        var p = Meet(0, "[Combat]", "Peddler Health = 40");
+        Meet(0, "[Combat]", "Peddler Health = 40");
         var g = Game.Current;
         var crawler = g.Spawn("Crawler");
         g.Run(6f);
