@@ -363,7 +363,7 @@ namespace LanternPeddler
                     {
                         _nextScan = now + 0.5f;
                         int pick = FindLonePlayer();
-                        if (pick >= 0) { SetState(StApproach, pick); break; }
+                        if (pick >= 0) { SetState(StApproach, pick); _nextRepath = 0f; break; }
                     }
                     // It picks a new wander goal every 10 to 18 s, or sooner once it has arrived.
                     if (now >= _nextRepath || (!_agent.pathPending && _agent.remainingDistance < 0.5f))
