@@ -1291,7 +1291,7 @@ namespace LanternPeddler
         private void HoldVictimInPlace()
         {
             PlayerControllerB p = _holdingMe;
-            if (p == null) return;
+            if (p == null || !Holds(State)) return;
             if (p.isPlayerDead || !p.isPlayerControlled) { ReleaseLocal(); return; }
             Vector3 at = _grabPos;
             float e = Elapsed;

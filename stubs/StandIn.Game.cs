@@ -74,6 +74,8 @@ namespace StandIn
 
             var hudGo = new GameObject("Systems");
             hudGo.AddComponent<HUDManager>();
+            HUDManager.Instance.gasHelmetAnimator = HUDManager.Instance.gameOverAnimator = hudGo.AddComponent<Animator>();
+            HUDManager.Instance.audioListenerLowPass = hudGo.AddComponent<AudioLowPassFilter>();
             hudGo.AddComponent<TimeOfDay>();
             hudGo.AddComponent<QuickMenuManager>();
             Terminal = hudGo.AddComponent<Terminal>();
