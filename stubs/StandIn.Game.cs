@@ -353,9 +353,10 @@ namespace StandIn
             Run(Time.Step);
         }
 
-        /// <summary>Moves the local player (a walk, as far as the plug-in can tell), facing the way it went.</summary>
+        /// <summary>Moves the local player (a walk, as far as the plug-in can tell), facing the way it went; not while their movement is disabled.</summary>
         public void Go(Vector3 to)
         {
+            if (Me.disableMoveInput) return;
             var from = Me.transform.position;
             var flat = new Vector3(to.x - from.x, 0f, to.z - from.z);
             Me.TeleportPlayer(to);
