@@ -234,7 +234,7 @@ public class DoorLock : NetworkBehaviour
     public void UnlockDoorSyncWithServer() { if (isLocked) { isLocked = false; Console.WriteLine("[Game] A door unlocks."); } }
     public void UnlockDoor() => isLocked = false;
     [ServerRpc(RequireOwnership = false)]
-    public void OpenDoorAsEnemyServerRpc() { if (!isLocked) isDoorOpened = true; }
+    public void OpenDoorAsEnemyServerRpc() { if (!isLocked && !isDoorOpened) { isDoorOpened = true; Console.WriteLine("[Game] A door opens."); } }
     public void OpenOrCloseDoor(PlayerControllerB p) { if (!isLocked) isDoorOpened = !isDoorOpened; }
 }
 
