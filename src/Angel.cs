@@ -363,7 +363,7 @@ namespace LanternPeddler
                     {
                         _nextScan = now + 0.5f;
                         int pick = FindLonePlayer();
-                        if (pick >= 0) { SetState(StApproach, pick); break; }
+                        if (pick >= 0) { SetState(StApproach, pick); _nextRepath = 0f; break; }
                     }
                     // It picks a new wander goal every 10 to 18 s, or sooner once it has arrived.
                     if (now >= _nextRepath || (!_agent.pathPending && _agent.remainingDistance < 0.5f))
@@ -1291,7 +1291,7 @@ namespace LanternPeddler
         private void HoldVictimInPlace()
         {
             PlayerControllerB p = _holdingMe;
-            if (p == null) return;
+            if (p == null || !Holds(State)) return;
             if (p.isPlayerDead || !p.isPlayerControlled) { ReleaseLocal(); return; }
             Vector3 at = _grabPos;
             float e = Elapsed;

@@ -75,6 +75,8 @@ namespace StandIn
 
             var hudGo = new GameObject("Systems");
             hudGo.AddComponent<HUDManager>();
+            HUDManager.Instance.gasHelmetAnimator = HUDManager.Instance.gameOverAnimator = hudGo.AddComponent<Animator>();
+            HUDManager.Instance.audioListenerLowPass = hudGo.AddComponent<AudioLowPassFilter>();
             hudGo.AddComponent<TimeOfDay>();
             hudGo.AddComponent<QuickMenuManager>();
             Terminal = hudGo.AddComponent<Terminal>();
@@ -257,7 +259,7 @@ namespace StandIn
             var outDoor = Thing<EntranceTeleport>("Main entrance", MainEntrance);
             var inDoor = Thing<EntranceTeleport>("Main entrance (inside)", InsideEntrance);
             inDoor.isEntranceToBuilding = false;
-            outDoor.entrancePoint = outDoor.transform; inDoor.entrancePoint = inDoor.transform;   // each door's own side
+            outDoor.entrancePoint = outDoor.transform; inDoor.entrancePoint = inDoor.transform;
             Thing<DoorLock>("Locked door", new Vector3(20f, -200f, 0f)).isLocked = true;
             Thing<DoorLock>("Door", new Vector3(-20f, -200f, 0f));
             Thing<TerminalAccessibleObject>("Big door", new Vector3(0f, -200f, 20f)).isBigDoor = true;
@@ -352,9 +354,10 @@ namespace StandIn
             Run(Time.Step);
         }
 
-        /// <summary>Moves the local player (a walk, as far as the plug-in can tell), facing the way it went.</summary>
+        /// <summary>Moves the local player (a walk, as far as the plug-in can tell), facing the way it went; not while their movement is disabled.</summary>
         public void Go(Vector3 to)
         {
+            if (Me.disableMoveInput) return;
             var from = Me.transform.position;
             var flat = new Vector3(to.x - from.x, 0f, to.z - from.z);
             Me.TeleportPlayer(to);
