@@ -97,7 +97,7 @@ public class ChoirTests
         Summon(g, 3f);
         for (int i = 0; i < 2000 && !HUDManager.Instance.Shakes.Contains(ScreenShakeType.Long); i++) g.Run(Time.Step);
         Assert.True(g.Me.disableMoveInput);
-        g.Go(Game.InsideEntrance + Vector3.forward * 2f);
+        g.Me.TeleportPlayer(Game.InsideEntrance + Vector3.forward * 2f);   // through the door, as its trigger does
         g.Run(2f);
         Assert.False(g.Me.isPlayerDead);
         Assert.False(g.Me.disableMoveInput);

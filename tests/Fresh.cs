@@ -2,8 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Runtime.Loader;
+using System.Diagnostics;
 using BepInEx.Logging;
 using LanternPeddler;
 using StandIn;
@@ -12,28 +11,29 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Runs a test body in a fresh load of the host and the plug-in, so each test starts as a new
-/// process would: no statics and no patches left from another test. The body must capture nothing.</summary>
+/// <summary>Runs a test body in a process of its own, so each test starts as the game does: no statics
+/// and no patches left from another test. The body must capture nothing.</summary>
 static class Fresh
 {
     public static void Run(Action body)
     {
-        var alc = new Context();
-        var m = alc.LoadFromAssemblyPath(typeof(Fresh).Assembly.Location).ManifestModule.ResolveMethod(body.Method.MetadataToken);
-        var output = Console.Out;
-        if (Environment.GetEnvironmentVariable("LP_SHOW") == null) Console.SetOut(TextWriter.Null);
-        try { m.Invoke(m.IsStatic ? null : Activator.CreateInstance(m.DeclaringType!, true), null); }
-        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); }
-        finally { Console.SetOut(output); }
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { typeof(Fresh).Assembly.Location, "--fresh", body.Method.MetadataToken.ToString() }) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var output = p.StandardOutput.ReadToEndAsync();
+        var error = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        if (Environment.GetEnvironmentVariable("LP_SHOW") != null) Console.WriteLine(output.Result);
+        if (p.ExitCode != 0) throw new Xunit.Sdk.XunitException(error);
     }
 
-    private sealed class Context : AssemblyLoadContext
+    /// <summary>The child's entry: runs the one test body named by its metadata token.</summary>
+    public static int Main(string[] args)
     {
-        protected override Assembly Load(AssemblyName n)
-        {
-            // Harmony and its helpers stay shared: the patches they hold are on the other loads' methods.
-            return n.Name is "StandIn" or "LanternPeddler" or "Tests" ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, n.Name + ".dll")) : null;
-        }
+        if (args.Length < 2 || args[0] != "--fresh") return 2;
+        var m = typeof(Fresh).Assembly.ManifestModule.ResolveMethod(int.Parse(args[1]))!;
+        try { m.Invoke(m.IsStatic ? null : Activator.CreateInstance(m.DeclaringType!, true), null); return 0; }
+        catch (TargetInvocationException e) { Console.Error.WriteLine(e.InnerException); return 1; }
     }
 
     /// <summary>Boots the game with the plug-in (its config in a new folder, with these lines written

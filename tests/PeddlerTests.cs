@@ -123,7 +123,7 @@ public class PeddlerTests
         Assert.Equal(0, p.Hand(0)[0]);
         Assert.Equal(1, Near<GreenGem>(p.transform.position, 2f));
         Open(p);
-        g.Go(p.transform.position + Vector3.right * 5f);
+        g.Me.TeleportPlayer(p.transform.position + Vector3.right * 5f);
         g.Run(Time.Step);
         Assert.Null(TradeMenu.Current);
         g.Chat("/peddler");
