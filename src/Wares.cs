@@ -601,7 +601,7 @@ namespace LanternPeddler
                 _nextRefresh = Time.time + 3f;
                 _all = UnityEngine.Object.FindObjectsOfType<GrabbableObject>();
             }
-            float best = 99f;
+            float best = float.MaxValue;
             Vector3 at = transform.position;
             foreach (var g in _all)
             {

@@ -256,7 +256,7 @@ namespace StandIn
             var outDoor = Thing<EntranceTeleport>("Main entrance", MainEntrance);
             var inDoor = Thing<EntranceTeleport>("Main entrance (inside)", InsideEntrance);
             inDoor.isEntranceToBuilding = false;
-            outDoor.entrancePoint = inDoor.transform; inDoor.entrancePoint = outDoor.transform;
+            outDoor.entrancePoint = outDoor.transform; inDoor.entrancePoint = inDoor.transform;
             Thing<DoorLock>("Locked door", new Vector3(20f, -200f, 0f)).isLocked = true;
             Thing<DoorLock>("Door", new Vector3(-20f, -200f, 0f));
             Thing<TerminalAccessibleObject>("Big door", new Vector3(0f, -200f, 20f)).isBigDoor = true;
