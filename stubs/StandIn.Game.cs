@@ -30,6 +30,7 @@ namespace StandIn
         public Dictionary<string, EnemyType> Enemies { get; } = new();
         public GameObject Moon { get; private set; }
         private int _outboxShown;
+        private readonly Dictionary<AudioSource, int> _heard = new();
 
         public static readonly string[] Names = { "Host", "Ada", "Ben", "Cy" };
         /// <summary>The ship's room: the box the crew stands in, at the yard's middle.</summary>
@@ -405,6 +406,18 @@ namespace StandIn
                 var extra = obj is GrabbableObject g && g.itemProperties.isScrap ? " $" + g.scrapValue : "";
                 sb.AppendLine($"  {name}{extra}: {Vector3.Distance(obj.transform.position, Me.transform.position):0.0} m, {Where(obj.transform.position)}");
             }
+            var lit = Me.ItemSlots.Where(g => g != null && g.GetComponentsInChildren<Light>().Any(l => l.enabled))
+                .Select(g => g.itemProperties.itemName + " " + g.GetComponentsInChildren<Light>().Max(l => l.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>()?.intensity ?? l.intensity).ToString("0.#"));
+            if (lit.Any()) sb.AppendLine("  Lit in your pockets (brightness): " + string.Join(", ", lit));
+            var stunned = Object.FindObjectsOfType<EnemyAI>().Where(e => e.stunNormalizedTimer > 0f).Select(e => e.enemyType.enemyName + " " + e.stunNormalizedTimer.ToString("0.0") + " s");
+            if (stunned.Any()) sb.AppendLine("  Stunned: " + string.Join(", ", stunned));
+            var heard = new List<string>();
+            foreach (var a in Object.FindObjectsOfType<AudioSource>())
+            {
+                heard.AddRange(a.Played.Skip(_heard.TryGetValue(a, out var n) ? n : 0).Select(c => c.name));
+                _heard[a] = a.Played.Count;
+            }
+            if (heard.Count > 0) sb.AppendLine("  Heard since the last look: " + string.Join(", ", heard.GroupBy(h => h).Select(h => h.Key + " x" + h.Count())));
             var outbox = Net.CustomMessagingManager.Outbox;
             if (outbox.Count > _outboxShown)
             {
