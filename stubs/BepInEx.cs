@@ -57,7 +57,6 @@ namespace BepInEx.Logging
         public void LogWarning(object m) => Log("Warning", m);
         public void LogError(object m) => Log("Error", m);
         public void LogDebug(object m) => Log("Debug", m);
-        public void LogMessage(object m) => Log("Message", m);
     }
 }
 

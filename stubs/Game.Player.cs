@@ -27,20 +27,19 @@ namespace GameNetcodeStuff
         public EnemyAI inAnimationWithEnemy;
         public bool equippedUsableItemQE;
         public int health = 100, currentItemSlot, sourcesCausingSinking, isMovementHindered;
-        public float sprintMeter = 1f, carryWeight = 1f, fallValue, fallValueUncapped, sinkingValue, hinderedMultiplier = 1f, drunkness, insanityLevel;
+        public float sprintMeter = 1f, carryWeight = 1f, fallValue, fallValueUncapped, sinkingValue, hinderedMultiplier = 1f, insanityLevel;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public GrabbableObject currentlyHeldObject, currentlyHeldObjectServer;
         public Camera gameplayCamera;
-        public Transform localItemHolder, serverItemHolder, lowerSpine;
+        public Transform localItemHolder, serverItemHolder;
         public DeadBodyInfo deadBody;
         public PlayerControllerB spectatedPlayerScript;
         public Animator playerBodyAnimator, mapRadarDotAnimator;
-        public AudioSource statusEffectAudio, currentVoiceChatAudioSource;
+        public AudioSource statusEffectAudio;
         public Light helmetLight, nightVisionRadar;
         public PlayerVoiceIngameSettings currentVoiceChatIngameSettings;
         public EnemyAI enemyWaitingForBodyRagdoll;
         public CharacterController thisController;
-        public Vector3 velocityLastFrame;
         /// <summary>What the player is looking at within reach, found by the host stand-in.</summary>
         public InteractTrigger hoveringOverTrigger;
 
@@ -84,7 +83,6 @@ namespace GameNetcodeStuff
             currentlyHeldObject = currentlyHeldObjectServer = null; isHoldingObject = false; twoHanded = false;
             carryWeight = 1f;
         }
-        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false) => DropAllHeldItemsAndSyncNonexact();
 
         /// <summary>Lets go of the item in slot i where the player stands (or at a given spot).</summary>
         public void Drop(int i, Vector3 at)
@@ -220,10 +218,9 @@ public class DeadBodyInfo : MonoBehaviour
     public GameNetcodeStuff.PlayerControllerB playerScript;
     public int playerObjectId;
     public Rigidbody[] bodyParts = Array.Empty<Rigidbody>();
-    public bool isInShip, deactivated, canBeGrabbedBackByPlayers, parentedToShip;
+    public bool isInShip, deactivated, parentedToShip;
     public CauseOfDeath causeOfDeath;
     public GrabbableObject grabBodyObject;
-    public Transform attachedTo;
     public void DeactivateBody(bool setActive)
     {
         deactivated = !setActive;

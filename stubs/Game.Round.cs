@@ -14,12 +14,12 @@ using UnityEngine.AI;
 public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipped }
 public enum ScreenShakeType { Big, Small, Long, VeryStrong }
 
-public class ItemGroup : ScriptableObject { public string itemSpawnTypeName = ""; }
+public class ItemGroup : ScriptableObject { }
 
 public class Item : ScriptableObject
 {
     public string itemName = "";
-    public int itemId, creditsWorth, minValue, maxValue, highestSalePercentage = 80, meshOffset;
+    public int itemId, creditsWorth, minValue, maxValue, highestSalePercentage = 80;
     public float weight = 1f, verticalOffset, grabAnimationTime;
     public bool isScrap, twoHanded, twoHandedAnimation, canBeGrabbedBeforeGameStart, allowDroppingAheadOfPlayer,
         itemSpawnsOnGround = true, syncUseFunction, syncInteractLRFunction, holdButtonUse, saveItemVariable,
@@ -31,7 +31,7 @@ public class Item : ScriptableObject
     public Mesh[] meshVariants = Array.Empty<Mesh>();
     public Material[] materialVariants = Array.Empty<Material>();
     public AudioClip[] clinkAudios = Array.Empty<AudioClip>();
-    public AudioClip grabSFX, dropSFX, pocketSFX, throwSFX;
+    public AudioClip grabSFX, dropSFX, pocketSFX;
     public string grabAnim = "", useAnim = "", pocketAnim = "", throwAnim = "";
     public string[] toolTips = Array.Empty<string>();
 }
@@ -51,15 +51,15 @@ public class SpawnableEnemyWithRarity { public EnemyType enemyType; public int r
 
 public class SelectableLevel : ScriptableObject
 {
-    public string PlanetName = "", sceneName = "";
+    public string PlanetName = "";
     public float DaySpeedMultiplier = 1f;
     public int levelID, minScrap = 8, maxScrap = 12;
-    public bool spawnEnemiesAndScrap = true, planetHasTime = true;
+    public bool spawnEnemiesAndScrap = true;
     public List<SpawnableItemWithRarity> spawnableScrap = new();
-    public List<SpawnableEnemyWithRarity> Enemies = new(), OutsideEnemies = new(), DaytimeEnemies = new();
+    public List<SpawnableEnemyWithRarity> Enemies = new(), DaytimeEnemies = new();
 }
 
-public class RandomScrapSpawn : MonoBehaviour { public ItemGroup spawnableItems; public float itemSpawnRange = 1f; public bool spawnUsed; }
+public class RandomScrapSpawn : MonoBehaviour { public bool spawnUsed; }
 public class EntranceTeleport : NetworkBehaviour
 {
     public bool isEntranceToBuilding = true;
@@ -72,7 +72,7 @@ public class TimeOfDay : NetworkBehaviour
     public static TimeOfDay Instance;
     public SelectableLevel currentLevel;
     public float globalTime, currentDayTime, timeUntilDeadline = 3240f, lengthOfHours = 60f, globalTimeSpeedMultiplier = 1f;
-    public int hour, numberOfHours = 18, daysUntilDeadline = 3;
+    public int hour;
     public bool currentDayTimeStarted;
     private void Awake() { Instance = this; }
     private void Update() { if (currentDayTimeStarted) { globalTime += Time.deltaTime * globalTimeSpeedMultiplier; currentDayTime = globalTime; hour = (int)(globalTime / lengthOfHours); } }
@@ -112,12 +112,10 @@ public class HUDManager : NetworkBehaviour
     }
     public void ShakeCamera(ScreenShakeType t) => Shakes.Add(t);
     public void ClearControlTips() { }
-    public void ChangeControlTipMultiple(string[] tips, bool holdingItem = false, Item itemProperties = null) { }
     public void HideHUD(bool hide) { }
     public void RemoveSpectateUI() { }
     public void SetCracksOnVisor(float amount) { }
     public void UpdateHealthUI(int health, bool hurt = true) { }
-    public void DisplayStatusEffect(string text) => Tips.Add(("", text));
 
     /// <summary>The chat box's submit: the text goes to the chat and the field is cleared.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -140,8 +138,6 @@ public class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance;
     public PlayerControllerB localPlayerController;
-    public bool isHostingGame = true;
-    public int gameVersionNum = 1;
     private void Awake() { Instance = this; }
 }
 
@@ -160,7 +156,7 @@ public class IngamePlayerSettings : MonoBehaviour
 public class SoundManager : MonoBehaviour
 {
     public static SoundManager Instance;
-    public AudioSource tempAudio1, tempAudio2;
+    public AudioSource tempAudio1;
     public float earsRingingTimer;
     public bool alternateEarsRinging;
     public float[] playerVoicePitchTargets = { 1f, 1f, 1f, 1f };
@@ -168,9 +164,8 @@ public class SoundManager : MonoBehaviour
     public void SetPlayerPitch(float pitch, int playerObjNum) => playerVoicePitchTargets[playerObjNum] = pitch;
 }
 
-public class QuickMenuManager : MonoBehaviour { public bool isMenuOpen; }
-public class ShipLights : MonoBehaviour { public bool areLightsOn = true; }
-public class OccludeAudio : MonoBehaviour { public bool overridingLowPass, useReverb; public float lowPassOverride = 20000f; }
+public class QuickMenuManager : MonoBehaviour { }
+public class OccludeAudio : MonoBehaviour { public bool overridingLowPass; }
 
 public class StartOfRound : NetworkBehaviour
 {
@@ -180,13 +175,12 @@ public class StartOfRound : NetworkBehaviour
     public GameObject[] allPlayerObjects = Array.Empty<GameObject>();
     public Dictionary<ulong, int> ClientPlayerList = new();
     public Transform[] playerSpawnPositions = Array.Empty<Transform>();
-    public Transform shipLandingPosition, middleOfShipNode, elevatorTransform, propsContainer, outsideShipSpawnBox;
+    public Transform shipLandingPosition, middleOfShipNode, elevatorTransform, propsContainer;
     public AllItemsList allItemsList;
     public SelectableLevel[] levels = Array.Empty<SelectableLevel>();
     public SelectableLevel currentLevel;
-    public bool inShipPhase = true, shipHasLanded, shipIsLeaving, allPlayersDead, shipDoorsEnabled, travellingToNewLevel;
-    public int connectedPlayersAmount, livingPlayers = 1, randomMapSeed, collidersAndRoomMask = 2305, collidersAndRoomMaskAndDefault = 2305, allPlayersCollideWithMask = -1;
-    public ShipLights shipRoomLights;
+    public bool inShipPhase = true, shipHasLanded, shipIsLeaving, allPlayersDead;
+    public int connectedPlayersAmount, livingPlayers = 1, randomMapSeed, collidersAndRoomMaskAndDefault = 2305;
 
     /// <summary>A new lobby: the game's own start, which the plug-in follows with its postfix.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -212,8 +206,7 @@ public class RoundManager : NetworkBehaviour
     public GameObject[] insideAINodes = Array.Empty<GameObject>(), outsideAINodes = Array.Empty<GameObject>();
     public List<EnemyAI> SpawnedEnemies = new();
     public List<Light> allPoweredLights = new();
-    public bool powerOffPermanently, dungeonFinishedGeneratingForAllPlayers;
-    public int currentDungeonType;
+    public bool dungeonFinishedGeneratingForAllPlayers;
     /// <summary>The noises creatures could hear, newest last: where, how far.</summary>
     public readonly List<(Vector3 at, float range)> Noises = new();
     public bool PoweredOn { get; private set; } = true;

@@ -30,12 +30,11 @@ public class GrabbableObject : NetworkBehaviour
     public int scrapValue;
     public float fallTime, useCooldown, currentUseCooldown;
     public PlayerControllerB playerHeldBy;
-    public Transform parentObject, radarIcon;
+    public Transform parentObject;
     public Vector3 targetFloorPosition, startFallingPosition, originalScale = Vector3.one;
     public int floorYRot = -1;
     public MeshRenderer mainObjectRenderer;
     public Collider[] propColliders = Array.Empty<Collider>();
-    public string customGrabTooltip;
 
     public virtual void Start()
     {
@@ -77,11 +76,9 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void DiscardItem() { isHeld = false; isPocketed = false; heldByPlayerOnServer = false; parentObject = null; }
     public virtual void GrabItem() { }
     public virtual void OnHitGround() { }
-    public virtual void GrabItemFromEnemy(EnemyAI enemy) { isHeldByEnemy = true; }
     public virtual void DiscardItemFromEnemy() { isHeldByEnemy = false; parentObject = null; }
     public virtual int GetItemDataToSave() => 0;
     public virtual void LoadItemSaveData(int saveData) { }
-    public virtual void OnBroughtToShip() { }
 
     /// <summary>The game's use: toggles isBeingUsed (unless held down) and calls ItemActivate.</summary>
     public void UseItemOnClient(bool buttonDown = true)
@@ -115,8 +112,6 @@ public class GrabbableObject : NetworkBehaviour
         var off = itemProperties != null ? itemProperties.verticalOffset : 0f;
         return NavMesh.SamplePosition(start, out var hit, 6f, NavMesh.AllAreas) ? hit.position + Vector3.up * off : start;
     }
-    public void FallToGround(bool randomizePosition = false) { startFallingPosition = transform.position; targetFloorPosition = GetItemFloorPosition(transform.position); hasHitGround = false; fallTime = 0f; }
-    public void SetControlTipsForItem() { }
 }
 
 public class PhysicsProp : GrabbableObject { }
@@ -125,12 +120,11 @@ public class EnemyType : ScriptableObject
 {
     public string enemyName = "";
     public GameObject enemyPrefab;
-    public bool canBeStunned = true, canDie = true, isDaytimeEnemy, isOutsideEnemy, destroyOnDeath;
+    public bool canBeStunned = true, canDie = true, isDaytimeEnemy;
     public float PowerLevel = 1f, stunTimeMultiplier = 1f;
-    public int MaxCount = 1, numberSpawned;
 }
 
-public class AISearchRoutine { public bool inProgress, searchWidth; public List<GameObject> unsearchedNodes = new(); }
+public class AISearchRoutine { public bool inProgress; }
 
 /// <summary>A creature: the owner (the host) runs DoAIInterval every AIIntervalTime seconds; it walks to its destination.</summary>
 public class EnemyAI : NetworkBehaviour, IHittable
@@ -138,11 +132,10 @@ public class EnemyAI : NetworkBehaviour, IHittable
     public EnemyType enemyType;
     public NavMeshAgent agent;
     public Animator creatureAnimator;
-    public AudioSource creatureVoice, creatureSFX;
-    public bool isEnemyDead, isOutside, movingTowardsTargetPlayer, moveTowardsDestination = true, inSpecialAnimation, daytimeEnemyLeaving;
-    public float stunNormalizedTimer, AIIntervalTime = .2f, updatePositionThreshold = 1f, openDoorSpeedMultiplier = 1f;
-    public int enemyHP = 3, currentBehaviourStateIndex, thisEnemyIndex;
-    public PlayerControllerB targetPlayer, stunnedByPlayer, inSpecialAnimationWithPlayer;
+    public bool isEnemyDead, isOutside, movingTowardsTargetPlayer, moveTowardsDestination = true;
+    public float stunNormalizedTimer, AIIntervalTime = .2f;
+    public int enemyHP = 3, currentBehaviourStateIndex;
+    public PlayerControllerB targetPlayer, stunnedByPlayer;
     public Vector3 destination;
     public AISearchRoutine currentSearch;
     public GameObject[] allAINodes = Array.Empty<GameObject>();
@@ -174,9 +167,7 @@ public class EnemyAI : NetworkBehaviour, IHittable
     {
         destination = position; moveTowardsDestination = true; movingTowardsTargetPlayer = false;
     }
-    public void StartSearch(Vector3 start, AISearchRoutine routine = null) { currentSearch = routine ?? new AISearchRoutine(); currentSearch.inProgress = true; }
     public void StopSearch(AISearchRoutine search, bool clear = true) { if (search != null) search.inProgress = false; }
-    public void SwitchToBehaviourState(int state) => currentBehaviourStateIndex = state;
 
     public virtual void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
     {
@@ -200,7 +191,6 @@ public class EnemyAI : NetworkBehaviour, IHittable
         if (agent != null) agent.enabled = false;
         if (destroy && NetworkObject != null && NetworkObject.IsSpawned) NetworkObject.Despawn(true);
     }
-    public virtual void OnCollideWithPlayer(Collider other) { }
 }
 
 // A few of the game's creatures, by their class names: enough kinds for the Peddler's fights and fears.
@@ -229,28 +219,22 @@ public class MaskedPlayerEnemy : EnemyAI { }
 
 public class DoorLock : NetworkBehaviour
 {
-    public bool isLocked, isDoorOpened, isPickingLock;
-    public float enemyDoorMeter;
+    public bool isLocked, isDoorOpened;
     public void UnlockDoorSyncWithServer() { if (isLocked) { isLocked = false; Console.WriteLine("[Game] A door unlocks."); } }
-    public void UnlockDoor() => isLocked = false;
     [ServerRpc(RequireOwnership = false)]
     public void OpenDoorAsEnemyServerRpc() { if (!isLocked && !isDoorOpened) { isDoorOpened = true; Console.WriteLine("[Game] A door opens."); } }
-    public void OpenOrCloseDoor(PlayerControllerB p) { if (!isLocked) isDoorOpened = !isDoorOpened; }
 }
 
 public class TerminalAccessibleObject : NetworkBehaviour
 {
-    public bool isBigDoor, isDoorOpen, isPoweredOn = true, inCooldown;
-    public string objectCode = "";
+    public bool isBigDoor, isDoorOpen;
     [ServerRpc(RequireOwnership = false)]
     public void SetDoorOpenServerRpc(bool open) { if (isBigDoor) isDoorOpen = open; }
-    public void SetDoorOpen(bool open) => isDoorOpen = open;
 }
 
 public class Turret : NetworkBehaviour
 {
     public bool turretActive = true;
-    [ServerRpc(RequireOwnership = false)] public void ToggleTurretServerRpc(bool enabled) => turretActive = enabled;
     public void ToggleTurretEnabled(bool enabled) => turretActive = enabled;
 }
 public class Landmine : NetworkBehaviour
@@ -272,10 +256,10 @@ public class InteractTrigger : NetworkBehaviour
 {
     public bool interactable = true, oneHandedItemAllowed = true, twoHandedItemAllowed, holdInteraction, isPlayingSpecialAnimation,
         isBeingHeldByPlayer, stopAnimationManually, specialCharacterAnimation, hidePlayerItem, isLadder, lockPlayerPosition, disableTriggerMesh;
-    public float timeToHold, timeToHoldSpeedMultiplier = 1f, animationWaitTime = 2f;
+    public float timeToHold, timeToHoldSpeedMultiplier = 1f;
     public bool interactCooldown = true;
     public string hoverTip = "Interact : [E]", disabledHoverTip = "", holdTip = "";
-    public Sprite hoverIcon, disabledHoverIcon;
+    public Sprite hoverIcon;
     public InteractEvent onInteract = new(), onInteractEarly = new(), onInteractEarlyOtherClients = new(), onStopInteract = new(), onCancelAnimation = new();
     public InteractEventFloat holdingInteractEvent = new();
 
@@ -292,13 +276,10 @@ public class InteractTrigger : NetworkBehaviour
 
 public class ItemDropship : NetworkBehaviour
 {
-    public bool deliveringOrder, shipLanded;
-    public List<int> itemsToDeliver = new();
-    public float shipTimer;
 }
 
 // The game's item kinds that the plug-in tells apart.
-public class RagdollGrabbableObject : GrabbableObject { public DeadBodyInfo ragdoll; }
+public class RagdollGrabbableObject : GrabbableObject { }
 public class KeyItem : GrabbableObject { }
 public class ShotgunItem : GrabbableObject { }
 public class KnifeItem : GrabbableObject { }

@@ -6,8 +6,6 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public class TMP_Text : Behaviour { public string text = ""; public float fontSize = 36f; public Color color = Color.white; }
-    public class TextMeshProUGUI : TMP_Text { }
     public class TMP_InputField : Behaviour
     {
         public string text = "";
@@ -21,12 +19,7 @@ namespace UnityEngine.Rendering.HighDefinition
 {
     public class HDAdditionalLightData : MonoBehaviour
     {
-        public float intensity, range = 10f, shadowDimmer = 1f, volumetricDimmer = 1f;
-        public bool affectsVolumetric = true;
-        public void SetIntensity(float i) => intensity = i;
-        public void SetRange(float r) => range = r;
-        public void SetColor(Color c) => GetComponent<Light>().color = c;
-        public void EnableShadows(bool on) { }
+        public float intensity, range = 10f;
     }
     public static class HDMaterial { public static void ValidateMaterial(Material m) { } }
 }
@@ -37,13 +30,12 @@ namespace UnityEngine.InputSystem
     {
         internal int pressedFrame = -1;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool isPressed => wasPressedThisFrame;
     }
     /// <summary>Keys the host presses for one frame (Press, then the next frame sees it).</summary>
     public class Keyboard
     {
         public static Keyboard current { get; } = new();
-        public readonly KeyControl eKey = new(), escapeKey = new(), tabKey = new(), qKey = new(), spaceKey = new();
+        public readonly KeyControl eKey = new(), escapeKey = new(), tabKey = new();
         public void Press(KeyControl k) => k.pressedFrame = Time.frameCount + 1;
     }
     public class InputBinding { public string path; }
@@ -55,7 +47,6 @@ namespace UnityEngine.InputSystem
         public InputAction(string name, string binding) { this.name = name; bindings.Add(new InputBinding { path = binding }); }
         public struct CallbackContext { }
             public bool WasPressedThisFrame() => pressedFrame == Time.frameCount;
-        public bool IsPressed() => WasPressedThisFrame();
         /// <summary>The host presses it for the next frame.</summary>
         public void Press() => pressedFrame = Time.frameCount + 1;
     }
@@ -84,14 +75,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action<T>> _calls = new();
         public void AddListener(Action<T> a) => _calls.Add(a);
-        public void RemoveListener(Action<T> a) => _calls.Remove(a);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T arg) { foreach (var c in _calls.ToArray()) c(arg); }
-    }
-    public class UnityEvent
-    {
-        private readonly List<Action> _calls = new();
-        public void AddListener(Action a) => _calls.Add(a);
-        public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
     }
 }

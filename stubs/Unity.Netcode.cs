@@ -21,15 +21,12 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; internal set; }
         public bool IsServer { get; internal set; } = true;
-        public bool IsHost => IsServer;
-        public bool IsClient => true;
         public bool IsListening { get; internal set; } = true;
         public ulong LocalClientId { get; internal set; }
         /// <summary>The ids of every connected player: the host and the clients the stand-in seats.</summary>
         public List<ulong> ConnectedClientsIds { get; } = new() { 0 };
         public CustomMessagingManager CustomMessagingManager { get; internal set; } = new();
         public NetworkSpawnManager SpawnManager { get; } = new();
-        public bool ShutdownInProgress => false;
 
         /// <summary>Starts the one peer as host: server and player 0.</summary>
         public static NetworkManager StartAsHost()
@@ -57,7 +54,6 @@ namespace Unity.Netcode
         public readonly List<Sent> Outbox = new();
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate handler) => Handlers[name] = handler;
-        public void UnregisterNamedMessageHandler(string name) => Handlers.Remove(name);
 
         public void SendNamedMessage(string name, ulong clientId, FastBufferWriter w, NetworkDelivery d = NetworkDelivery.ReliableSequenced)
         {
@@ -65,14 +61,6 @@ namespace Unity.Netcode
             // A message to this peer itself goes straight to its handler, as it would over a loopback.
             if (clientId == NetworkManager.Singleton?.LocalClientId) Deliver(name, clientId, bytes);
             else Outbox.Add(new Sent(name, clientId, bytes));
-        }
-        public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter w, NetworkDelivery d = NetworkDelivery.ReliableSequenced)
-        {
-            foreach (var id in clientIds) SendNamedMessage(name, id, w, d);
-        }
-        public void SendNamedMessageToAll(string name, FastBufferWriter w, NetworkDelivery d = NetworkDelivery.ReliableSequenced)
-        {
-            foreach (var id in NetworkManager.Singleton.ConnectedClientsIds.ToArray()) SendNamedMessage(name, id, w, d);
         }
 
         /// <summary>Hands bytes that came from sender to the handler registered under name; false when none is.</summary>
@@ -89,18 +77,12 @@ namespace Unity.Netcode
         private List<byte> _bytes;
         private int _max;
         public FastBufferWriter(int size, Collections.Allocator a, int maxSize = -1) { _bytes = new List<byte>(size); _max = Math.Max(size, maxSize); }
-        public int Length => _bytes.Count;
-        public int Capacity => _max;
         public void WriteBytesSafe(byte[] b, int size = -1, int offset = 0)
         {
             int n = size < 0 ? b.Length : size;
             if (_bytes.Count + n > _max) throw new OverflowException("Writing past the end of the buffer");
             for (int i = 0; i < n; i++) _bytes.Add(b[offset + i]);
         }
-        public void WriteValueSafe(int v) => WriteBytesSafe(BitConverter.GetBytes(v));
-        public void WriteValueSafe(ulong v) => WriteBytesSafe(BitConverter.GetBytes(v));
-        public void WriteValueSafe(float v) => WriteBytesSafe(BitConverter.GetBytes(v));
-        public void WriteValueSafe(bool v) => WriteBytesSafe(BitConverter.GetBytes(v));
         public byte[] ToArray() => _bytes.ToArray();
         public void Dispose() { }
     }
@@ -110,17 +92,12 @@ namespace Unity.Netcode
         private readonly byte[] _bytes;
         private int _pos;
         public FastBufferReader(byte[] bytes, Collections.Allocator a) { _bytes = bytes; _pos = 0; }
-        public int Length => _bytes.Length;
-        public int Position => _pos;
         public void ReadBytesSafe(ref byte[] into, int size, int offset = 0)
         {
             if (_pos + size > _bytes.Length) throw new OverflowException("Reading past the end of the buffer");
             Array.Copy(_bytes, _pos, into, offset, size);
             _pos += size;
         }
-        public void ReadValueSafe(out int v) { var b = new byte[4]; ReadBytesSafe(ref b, 4); v = BitConverter.ToInt32(b, 0); }
-        public void ReadValueSafe(out ulong v) { var b = new byte[8]; ReadBytesSafe(ref b, 8); v = BitConverter.ToUInt64(b, 0); }
-        public void ReadValueSafe(out float v) { var b = new byte[4]; ReadBytesSafe(ref b, 4); v = BitConverter.ToSingle(b, 0); }
         public void Dispose() { }
     }
 
@@ -130,9 +107,6 @@ namespace Unity.Netcode
         public ulong OwnerClientId { get; internal set; }
         public bool IsSpawned { get; internal set; }
         public bool IsOwner => OwnerClientId == NetworkManager.Singleton?.LocalClientId;
-        public bool DontDestroyWithOwner;
-        public bool AutoObjectParentSync = true;
-        public uint GlobalObjectIdHash;
 
         public void Spawn(bool destroyWithScene = false)
         {
@@ -144,7 +118,6 @@ namespace Unity.Netcode
             IsSpawned = true;
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
         }
-        public void SpawnWithOwnership(ulong owner, bool destroyWithScene = false) { OwnerClientId = owner; Spawn(destroyWithScene); }
         public void Despawn(bool destroy = true)
         {
             if (!IsSpawned) throw new SpawnStateException("Object is not spawned");
@@ -157,27 +130,17 @@ namespace Unity.Netcode
             NetworkManager.Singleton?.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
         }
-        public void ChangeOwnership(ulong id) => OwnerClientId = id;
-        public void RemoveOwnership() => OwnerClientId = 0;
-        public bool TrySetParent(Transform parent, bool worldPositionStays = true) { transform.SetParent(parent, worldPositionStays); return true; }
-        public bool TrySetParent(GameObject parent, bool worldPositionStays = true) => TrySetParent(parent?.transform, worldPositionStays);
-        public bool TryRemoveParent(bool worldPositionStays = true) { transform.SetParent(null, worldPositionStays); return true; }
         // Destroying a spawned object on the server despawns it first, as the network layer does.
         private void OnDestroy() { if (IsSpawned) Unspawn(); }
     }
 
     public abstract class NetworkBehaviour : MonoBehaviour
     {
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsHost => IsServer;
-        public bool IsClient => NetworkManager.Singleton != null;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
         public virtual void OnDestroy() { }
@@ -188,15 +151,6 @@ namespace Unity.Netcode
 
     [AttributeUsage(AttributeTargets.Method)] public class ServerRpcAttribute : Attribute { public bool RequireOwnership = true; }
     [AttributeUsage(AttributeTargets.Method)] public class ClientRpcAttribute : Attribute { }
-    public struct ServerRpcParams { public ServerRpcReceiveParams Receive; }
-    public struct ServerRpcReceiveParams { public ulong SenderClientId; }
-    public struct ClientRpcParams { }
-
-    public class NetworkVariable<T>
-    {
-        public T Value;
-        public NetworkVariable(T value = default) { Value = value; }
-    }
 
     public struct NetworkObjectReference
     {
@@ -204,7 +158,6 @@ namespace Unity.Netcode
         public NetworkObjectReference(NetworkObject o) { NetworkObjectId = o.NetworkObjectId; }
         public bool TryGet(out NetworkObject o) => NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out o);
         public static implicit operator NetworkObjectReference(NetworkObject o) => new(o);
-        public static implicit operator NetworkObjectReference(GameObject g) => new(g.GetComponent<NetworkObject>());
     }
 }
 
@@ -213,10 +166,8 @@ namespace Unity.Netcode.Components
     /// <summary>Keeps the sync settings; with one peer there is nobody to send positions to.</summary>
     public class NetworkTransform : NetworkBehaviour
     {
-        public bool SyncPositionX = true, SyncPositionY = true, SyncPositionZ = true;
-        public bool SyncRotAngleX = true, SyncRotAngleY = true, SyncRotAngleZ = true;
+        public bool SyncRotAngleX = true, SyncRotAngleZ = true;
         public bool SyncScaleX = true, SyncScaleY = true, SyncScaleZ = true;
-        public bool Interpolate = true, InLocalSpace;
+        public bool Interpolate = true;
     }
-    public class NetworkAnimator : NetworkBehaviour { public Animator Animator; }
 }

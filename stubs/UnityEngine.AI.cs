@@ -61,19 +61,17 @@ namespace UnityEngine.AI
     /// <summary>Walks straight at its goal at its speed, each frame, while it is on the walkable floor.</summary>
     public class NavMeshAgent : Behaviour
     {
-        public float speed = 3.5f, acceleration = 8f, angularSpeed = 120f, stoppingDistance, radius = .5f, height = 2f, baseOffset;
-        public bool autoBraking = true, updateRotation = true, updatePosition = true, autoRepath = true, isStopped;
-        public int areaMask = NavMesh.AllAreas, avoidancePriority = 50;
+        public float speed = 3.5f, acceleration = 8f, angularSpeed = 120f, stoppingDistance, radius = .5f, height = 2f;
+        public bool autoBraking = true, updateRotation = true, updatePosition = true, isStopped;
+        public int areaMask = NavMesh.AllAreas;
         public ObstacleAvoidanceType obstacleAvoidanceType;
         public Vector3 velocity { get; set; }
         public bool hasPath { get; private set; }
         public bool pathPending => false;
         public NavMeshPathStatus pathStatus { get; private set; } = NavMeshPathStatus.PathInvalid;
         private Vector3 _goal;
-        public Vector3 destination { get => _goal; set => SetDestination(value); }
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy && NavMesh.OnFloor(transform.position);
         public float remainingDistance => hasPath ? Vector3.Distance(transform.position, _goal) : 0f;
-        public Vector3 nextPosition { get => transform.position; set { } }
 
         public bool SetDestination(Vector3 target)
         {
@@ -89,14 +87,12 @@ namespace UnityEngine.AI
             return true;
         }
         public bool CalculatePath(Vector3 target, NavMeshPath p) => isOnNavMesh && NavMesh.CalculatePath(transform.position, target, areaMask, p);
-        public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
         public bool Warp(Vector3 p)
         {
             if (!NavMesh.SamplePosition(p, out var hit, 1f, areaMask)) return false;
             transform.position = hit.position; hasPath = false;
             return true;
         }
-        public void Move(Vector3 offset) => transform.position += offset;
 
         internal void Tick(float dt)
         {
@@ -112,7 +108,4 @@ namespace UnityEngine.AI
             if (updateRotation && flat.sqrMagnitude > 1e-4f) transform.rotation = Quaternion.LookRotation(flat);
         }
     }
-
-    public class NavMeshObstacle : Behaviour { public bool carving; public Vector3 size = Vector3.one, center; }
-    public class OffMeshLink : Behaviour { }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
     [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public class RequireComponent : Attribute { public RequireComponent(Type t) { } }
 
     public class Object
     {
@@ -22,7 +21,6 @@ namespace UnityEngine
         private string _name = "";
         public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static bool operator ==(Object a, Object b)
@@ -45,15 +43,11 @@ namespace UnityEngine
         public static void DestroyImmediate(Object o) => StandIn.Frames.DestroyNow(o);
         public static void DontDestroyOnLoad(Object o) { }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)StandIn.Cloner.Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)StandIn.Cloner.Clone(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)StandIn.Cloner.Clone(original, position, rotation, parent);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)StandIn.Cloner.Clone(original, null, null, parent);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)StandIn.Cloner.Clone(original, null, null, parent);
-        public static Object Instantiate(Object original) => StandIn.Cloner.Clone(original, null, null, null);
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static Object[] FindObjectsOfType(Type t) => StandIn.Frames.Live(t, false).ToArray();
     }
@@ -80,7 +74,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] types) : this(name, true) { foreach (var t in types) AddComponent(t); }
         internal GameObject(string name, bool register)
         {
             this.name = name;
@@ -90,12 +83,10 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => activeSelf_ && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         internal bool InScene => !destroyed && !transform.root.gameObject.prefab;
         internal bool Running => InScene && activeInHierarchy;
-        public bool isStatic { get; set; }
 
         internal void Attach(Component c) { c.gameObject_ = this; components.Add(c); }
 
@@ -119,7 +110,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) => components.FirstOrDefault(c => t.IsInstanceOfType(c) && !c.destroyed);
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null && !(c is Object o && o == null); }
         public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -128,7 +118,6 @@ namespace UnityEngine
             Collect(transform, all, includeInactive, true);
             return all.ToArray();
         }
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => GetComponentsInChildren<Component>(includeInactive).Where(t.IsInstanceOfType).ToArray();
         private static void Collect<T>(Transform t, List<T> into, bool inactive, bool top)
         {
             if (t == null || (!inactive && !t.gameObject.activeSelf_ && !top)) return;
@@ -144,18 +133,8 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var all = new List<T>();
-            for (var t = transform; t != null; t = t.parent) all.AddRange(t.gameObject.GetComponents<T>());
-            return all.ToArray();
-        }
-        public bool CompareTag(string t) => tag == t;
-        public void SendMessage(string method, object arg = null) { }
 
-        public static GameObject Find(string name) => StandIn.Frames.Objects.FirstOrDefault(g => g.Running && g.name == name);
         public static GameObject[] FindGameObjectsWithTag(string tag) => StandIn.Frames.Objects.Where(g => g.Running && g.tag == tag).ToArray();
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
@@ -174,16 +153,10 @@ namespace UnityEngine
         public GameObject gameObject => gameObject_;
         public Transform transform => gameObject_?.transform;
         public override string name { get => gameObject_ != null ? gameObject_.name : base.name; set { if (gameObject_ != null) gameObject_.name = value; else base.name = value; } }
-        public string tag { get => gameObject_.tag; set => gameObject_.tag = value; }
         public T GetComponent<T>() => gameObject_.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject_.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => gameObject_.TryGetComponent(out c);
-        public T[] GetComponents<T>() => gameObject_.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject_.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject_.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject_.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject_.GetComponentsInParent<T>(includeInactive);
-        public bool CompareTag(string t) => gameObject_.tag == t;
         /// <summary>Adds what the engine adds along with this component (a particle system's renderer).</summary>
         internal virtual void Attached() { }
     }
@@ -208,28 +181,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, started;
-        public bool useGUILayout = true;
         public Coroutine StartCoroutine(IEnumerator routine) => StandIn.Frames.Start(this, routine);
-        public void StopCoroutine(Coroutine c) { if (c != null) c.stopped = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in StandIn.Frames.Routines) if (c.owner == this && c.stack.Contains(routine)) c.stopped = true; }
-        public void StopAllCoroutines() { foreach (var c in StandIn.Frames.Routines) if (c.owner == this) c.stopped = true; }
-        public void Invoke(string method, float time) => StartCoroutine(InvokeAfter(method, time, -1f));
-        public void InvokeRepeating(string method, float time, float repeat) => StartCoroutine(InvokeAfter(method, time, repeat));
-        public void CancelInvoke() { foreach (var c in StandIn.Frames.Routines) if (c.owner == this && c.invoke != null) c.stopped = true; }
-        public void CancelInvoke(string method) { foreach (var c in StandIn.Frames.Routines) if (c.owner == this && c.invoke == method) c.stopped = true; }
-        public bool IsInvoking(string method) => StandIn.Frames.Routines.Any(c => c.owner == this && c.invoke == method && !c.stopped);
-        private IEnumerator InvokeAfter(string method, float time, float repeat)
-        {
-            StandIn.Frames.Routines[^1].invoke = method;
-            yield return new WaitForSeconds(time);
-            do
-            {
-                StandIn.Frames.Call(this, method);
-                if (repeat < 0f) yield break;
-                yield return new WaitForSeconds(repeat);
-            } while (true);
-        }
-        public static void print(object msg) => Debug.Log(msg);
     }
 
     public class YieldInstruction { }
@@ -241,12 +193,9 @@ namespace UnityEngine
         internal int waitFrame;
         internal Coroutine waitFor;
         internal bool stopped, done, started;
-        internal string invoke;
     }
     public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float s) { seconds = s; } }
     public sealed class WaitForSecondsRealtime : YieldInstruction { internal float seconds; public WaitForSecondsRealtime(float s) { seconds = s; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -264,11 +213,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime => Step * timeScale;
         public static float unscaledTime => time;
-        public static float unscaledDeltaTime => Step;
-        public static float realtimeSinceStartup => time;
-        public static float timeSinceLevelLoad => time;
-        public static float fixedDeltaTime { get; set; } = Step;
-        public static float fixedTime => time;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
@@ -284,53 +228,21 @@ namespace UnityEngine
         {
             get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; }
         }
-        public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-4f); return v.normalized; } }
         public static Vector2 insideUnitCircle
         {
             get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; }
         }
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
-    }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-    public static class Debug
-    {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine(m);
-        public static void LogError(object m) => Console.WriteLine(m);
-        public static void LogException(Exception e) => Console.WriteLine(e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float d = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c = default, float d = 0f) { }
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static string version => "1.0";
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string persistentDataPath => AppContext.BaseDirectory;
-        public static int targetFrameRate { get; set; } = 50;
-        public static void Quit() { }
     }
 
     public static class Resources
     {
         /// <summary>Sees prefabs and assets as well as the scene.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => StandIn.Frames.Live(typeof(T), true).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type t) => StandIn.Frames.Live(t, true).ToArray();
-        public static T Load<T>(string path) where T : Object => null;
     }
 
     public struct LayerMask
     {
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "Player", "Water", "UI", "Props", "HelmetVisor", "Room", "InteractableObject", "Foliage", "Colliders", "PhysicsObject", "Triggers", "MapRadar", "NavigationSurface", "RoomLight", "Anomaly", "LineOfSight", "Enemies", "PlayerRagdoll", "MapHazards", "ScanNode", "EnemiesNotRendered", "MiscLevelGeometry", "Terrain", "PlaceableShipObjects", "PlacementBlocker", "Railing", "DecalStickableSurface", "CompanyCruiser", "Vehicle" };
         public static int NameToLayer(string n) => Array.IndexOf(Names, n);
-        public static string LayerToName(int l) => l >= 0 && l < Names.Length ? Names[l] : "";
-        public static int GetMask(params string[] names) { int m = 0; foreach (var n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
     }
 }

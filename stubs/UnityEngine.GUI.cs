@@ -13,16 +13,14 @@ namespace UnityEngine
 
     public class Font : Object { }
     public class GUIStyleState { public Color textColor = Color.white; public Texture2D background; }
-    public class RectOffset { public int left, right, top, bottom; public RectOffset() { } public RectOffset(int l, int r, int t, int b) { left = l; right = r; top = t; bottom = b; } }
     public class GUIStyle
     {
         public GUIStyleState normal = new(), hover = new(), active = new();
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool wordWrap, richText = true, clipping;
+        public bool wordWrap, richText = true;
         public Font font;
-        public RectOffset padding = new(), margin = new();
         public GUIStyle() { }
         public GUIStyle(GUIStyle o)
         {
@@ -30,15 +28,11 @@ namespace UnityEngine
             fontSize = o.fontSize; fontStyle = o.fontStyle; alignment = o.alignment; wordWrap = o.wordWrap; richText = o.richText; font = o.font;
         }
         public static GUIStyle none => new GUIStyle();
-        public Vector2 CalcSize(GUIContent c) => new Vector2((c.text?.Length ?? 0) * Mathf.Max(fontSize, 12) * .55f, Mathf.Max(fontSize, 12) * 1.3f);
-        public float CalcHeight(GUIContent c, float width) => CalcSize(c).y * Mathf.Max(1, Mathf.CeilToInt(CalcSize(c).x / Mathf.Max(1f, width)));
     }
     public class GUIContent
     {
         public string text = "";
-        public Texture image;
         public GUIContent() { }
-        public GUIContent(string t) { text = t; }
         public static GUIContent none => new GUIContent();
     }
     public class GUISkin : Object
@@ -51,21 +45,17 @@ namespace UnityEngine
         public EventType type = EventType.Repaint;
         public Vector2 mousePosition;
         public int button;
-        public KeyCode keyCode;
         public static Event current { get; internal set; } = new();
         public void Use() => type = EventType.Used;
     }
-    public enum KeyCode { None = 0, Escape = 27, Space = 32, E = 101, Q = 113, Tab = 9, Return = 13, Mouse0 = 323 }
 
     public static class GUI
     {
         /// <summary>One call that drew on the screen: a label's text, a button, or a texture.</summary>
         public sealed record Drawn(string Kind, Rect Rect, string Text);
 
-        public static Color color = Color.white, backgroundColor = Color.white, contentColor = Color.white;
+        public static Color color = Color.white;
         public static bool enabled = true;
-        public static int depth;
-        public static Matrix4x4 matrix = Matrix4x4.identity;
         public static GUISkin skin { get; } = new();
 
         private static List<Drawn> _now = new();
@@ -90,17 +80,10 @@ namespace UnityEngine
 
         private static void Add(string kind, Rect r, string text) { if (Event.current.type == EventType.Repaint) _now.Add(new Drawn(kind, r, text)); }
 
-        public static void Label(Rect r, string text) => Add("label", r, text);
         public static void Label(Rect r, string text, GUIStyle s) => Add("label", r, text);
-        public static void Label(Rect r, GUIContent c, GUIStyle s) => Add("label", r, c.text);
-        public static void Box(Rect r, string text) => Add("box", r, text);
         public static void DrawTexture(Rect r, Texture t) => Add("texture", r, t?.name);
         public static void DrawTexture(Rect r, Texture t, ScaleMode m) => Add("texture", r, t?.name);
-        public static void DrawTexture(Rect r, Texture t, ScaleMode m, bool alpha) => Add("texture", r, t?.name);
         public static void DrawTextureWithTexCoords(Rect r, Texture t, Rect uv) => Add("texture", r, t?.name);
-        public static void DrawTextureWithTexCoords(Rect r, Texture t, Rect uv, bool alpha) => Add("texture", r, t?.name);
-        public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
-        public static bool Button(Rect r, string text, GUIStyle s) => Button(r, new GUIContent(text), s);
         /// <summary>True when this frame's injected mouse-up lands inside the rect.</summary>
         public static bool Button(Rect r, GUIContent c, GUIStyle s)
         {
@@ -109,10 +92,5 @@ namespace UnityEngine
             if (enabled && e.type == EventType.MouseUp && e.button == 0 && r.Contains(e.mousePosition)) { e.Use(); return true; }
             return false;
         }
-    }
-    public static class GUIUtility
-    {
-        public static int hotControl;
-        public static int keyboardControl;
     }
 }
