@@ -74,8 +74,15 @@ public class TimeOfDay : NetworkBehaviour
     public float globalTime, currentDayTime, timeUntilDeadline = 3240f, lengthOfHours = 60f, globalTimeSpeedMultiplier = 1f;
     public int hour;
     public bool currentDayTimeStarted;
+    private float nextTimeSync;
     private void Awake() { Instance = this; }
-    private void Update() { if (currentDayTimeStarted) { globalTime += Time.deltaTime * globalTimeSpeedMultiplier; currentDayTime = globalTime; hour = (int)(globalTime / lengthOfHours); } }
+    private void Update()
+    {
+        if (!currentDayTimeStarted) return;
+        globalTime += Time.deltaTime * globalTimeSpeedMultiplier; currentDayTime = globalTime; hour = (int)(globalTime / lengthOfHours);
+        // The host tells the clients the time every 10 s.
+        if (IsServer && globalTime > nextTimeSync) { nextTimeSync = globalTime + 10f; SyncTimeClientRpc(globalTime, (int)timeUntilDeadline); }
+    }
     [ClientRpc, MethodImpl(MethodImplOptions.NoInlining)]
     public void SyncTimeClientRpc(float time, int deadline) { globalTime = time; currentDayTime = time; timeUntilDeadline = deadline; }
 }

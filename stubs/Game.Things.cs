@@ -198,7 +198,13 @@ public class HoarderBugAI : EnemyAI
 {
     public Vector3 nestPosition;
     public GrabbableObject heldItem;
-    public override void DoAIInterval() { if (heldItem == null && !isEnemyDead) SetDestinationToPosition(nestPosition); }
+    private bool choseNestPosition;
+    public override void DoAIInterval()
+    {
+        // A bug with no nest yet picks one of its own, at an AI node.
+        if (!choseNestPosition) { choseNestPosition = true; nestPosition = allAINodes.Length > 0 ? allAINodes[UnityEngine.Random.Range(0, allAINodes.Length)].transform.position : transform.position; }
+        if (heldItem == null && !isEnemyDead) SetDestinationToPosition(nestPosition);
+    }
 }
 /// <summary>The Thumper: a hostile creature that chases players it is near.</summary>
 public class CrawlerAI : EnemyAI
