@@ -20,9 +20,6 @@ namespace StandIn
         private static readonly List<(Object o, float at)> Doomed = new();
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new();
 
-        /// <summary>Exceptions thrown by the plug-in's messages; the game logs them and goes on.</summary>
-        public static readonly List<Exception> Errors = new();
-
         internal static IEnumerable<Object> Live(Type t, bool all)
         {
             if (typeof(GameObject).IsAssignableFrom(t))
@@ -42,9 +39,9 @@ namespace StandIn
             catch (TargetInvocationException e) { Report(e.InnerException ?? e); }
         }
 
+        /// <summary>What the plug-in's messages throw is logged, and the game goes on.</summary>
         internal static void Report(Exception e)
         {
-            Errors.Add(e);
             Console.WriteLine("[Error  : Unity Log] " + e.GetType().Name + ": " + e.Message + "\n" + e.StackTrace);
         }
 
@@ -90,11 +87,6 @@ namespace StandIn
             foreach (var b in Running()) if (Ready(b) && b.started) Call(b, "LateUpdate");
             GUI.Frame(() => { foreach (var b in Running()) if (Ready(b)) Call(b, "OnGUI"); });
             foreach (var d in Doomed.Where(d => d.at <= Time.time).ToArray()) { Doomed.Remove(d); DestroyNow(d.o); }
-        }
-
-        public static void Run(float seconds)
-        {
-            for (int i = 0, n = Mathf.CeilToInt(seconds / Time.Step); i < n; i++) Step();
         }
 
         private static bool Ready(MonoBehaviour b) => !b.destroyed && b.enabled_ && b.awoken && b.gameObject.Running;
@@ -157,21 +149,12 @@ namespace StandIn
 
         private static void Gone(Component c)
         {
-            if (c is MonoBehaviour b && b.awoken && c.gameObject.Running)
+            if (c is MonoBehaviour b && b.awoken)
             {
-                if (b.enabled_) Call(b, "OnDisable");
+                if (b.enabled_ && c.gameObject.Running) Call(b, "OnDisable");
                 Call(b, "OnDestroy");
             }
-            else if (c is MonoBehaviour m && m.awoken) Call(m, "OnDestroy");
             c.destroyed = true;
-        }
-
-        /// <summary>Clears the whole scene and clock: a fresh process for the next boot.</summary>
-        public static void Reset()
-        {
-            foreach (var g in Objects.ToArray()) g.destroyed = true;
-            Objects.Clear(); Assets.Clear(); Routines.Clear(); Doomed.Clear(); Errors.Clear();
-            Time.time = 0f; Time.frameCount = 0; Time.timeScale = 1f;
         }
     }
 

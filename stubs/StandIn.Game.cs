@@ -41,10 +41,7 @@ namespace StandIn
         /// config file goes into configFolder, its class is added to the loader's object.</summary>
         public static Game Boot(string configFolder, params Assembly[] plugins)
         {
-            Frames.Reset();
-            NavMesh.Clear();
             var g = Current = new Game();
-            Time.time = 0f;
             g.Net = NetworkManager.StartAsHost();
             for (ulong i = 1; i < 4; i++) g.Net.ConnectedClientsIds.Add(i);
             var root = new GameObject("GameManagers");
