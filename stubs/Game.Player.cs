@@ -132,7 +132,7 @@ namespace GameNetcodeStuff
             if (Blocked || currentlyHeldObjectServer == null || !currentlyHeldObjectServer.itemProperties.holdButtonUse) return;
             currentlyHeldObjectServer.UseItemOnClient(false);
         }
-        /// <summary>E: interacts with the trigger in reach, else grabs the item in reach.</summary>
+        /// <summary>E: interacts with the trigger in reach.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Interact_performed(InputAction.CallbackContext context)
         {
@@ -167,11 +167,13 @@ namespace GameNetcodeStuff
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void InspectItem_performed(InputAction.CallbackContext context) { }
 
+        private static void Pocket(GrabbableObject g) { g.PocketItem(); g.isPocketed = true; g.EnableItemMeshes(false); }
+
         public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
         {
             if (fillSlotWithItem != null) ItemSlots[slot] = fillSlotWithItem;
             var old = currentlyHeldObjectServer;
-            if (old != null && old != ItemSlots[slot]) { old.PocketItem(); old.isPocketed = true; old.EnableItemMeshes(false); }
+            if (old != null && old != ItemSlots[slot]) Pocket(old);
             currentItemSlot = slot;
             var now = ItemSlots[slot];
             currentlyHeldObject = currentlyHeldObjectServer = now;
@@ -186,7 +188,7 @@ namespace GameNetcodeStuff
             if (Blocked || g == null || !g.grabbable || g.isHeld || twoHanded) return false;
             int slot = ItemSlots[currentItemSlot] == null ? currentItemSlot : Array.IndexOf(ItemSlots, null);
             if (slot < 0) return false;
-            if (currentlyHeldObjectServer != null && slot != currentItemSlot) { currentlyHeldObjectServer.PocketItem(); currentlyHeldObjectServer.isPocketed = true; currentlyHeldObjectServer.EnableItemMeshes(false); }
+            if (currentlyHeldObjectServer != null && slot != currentItemSlot) Pocket(currentlyHeldObjectServer);
             ItemSlots[slot] = g;
             currentItemSlot = slot;
             g.parentObject = localItemHolder;
