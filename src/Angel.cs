@@ -69,6 +69,8 @@ namespace LanternPeddler
         private static Item _saint;
         private static bool _saintLooked;
         private static bool _rolledToday;
+        // Counts the days; a pending descent belongs to the day it was rolled on.
+        private static int _day;
 
         /// <summary>
         /// Effect ids are sent with an int argument. Each case in OnFx decodes that argument its
@@ -1658,6 +1660,7 @@ namespace LanternPeddler
         internal static void NewDay()
         {
             _rolledToday = false;
+            _day++;
             Immune.Clear();
             DeathsSeen.Clear();
             _entrance = null;
@@ -1679,15 +1682,16 @@ namespace LanternPeddler
             float delay = Random.Range(Mathf.Max(0f, Plugin.AngelDelayMin.Value),
                 Mathf.Max(Plugin.AngelDelayMin.Value, Plugin.AngelDelayMax.Value));
             Plugin.Log.LogInfo("An angel will descend in " + Mathf.RoundToInt(delay) + " s.");
-            TradeMenu.Runner.StartCoroutine(SpawnLater(delay));
+            TradeMenu.Runner.StartCoroutine(SpawnLater(delay, _day));
         }
 
-        private static IEnumerator SpawnLater(float delay)
+        private static IEnumerator SpawnLater(float delay, int day)
         {
             yield return new WaitForSeconds(delay);
             StartOfRound sor = StartOfRound.Instance;
-            // After the wait it spawns only if this is still the server and the round is still on.
-            if (sor == null || sor.inShipPhase || sor.shipIsLeaving || NetworkManager.Singleton == null ||
+            // After the wait it spawns only if this is still the server and the round it was rolled
+            // for is still on.
+            if (day != _day || sor == null || sor.inShipPhase || sor.shipIsLeaving || NetworkManager.Singleton == null ||
                 !NetworkManager.Singleton.IsServer) yield break;
             SpawnInside();
         }

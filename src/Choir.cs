@@ -50,6 +50,8 @@ namespace LanternPeddler
         /// </summary>
         internal const float ScreamBeforeBurst = 1.05f;
         private static bool _rolled;
+        // Counts the days; a pending arrival belongs to the day it was rolled on.
+        private static int _day;
 
         // ---- body ----
         private Transform _model, _torso, _neck, _armL, _armR;
@@ -1720,6 +1722,7 @@ namespace LanternPeddler
         internal static void NewDay()
         {
             _rolled = false;
+            _day++;
         }
 
         /// <summary>
@@ -1742,19 +1745,19 @@ namespace LanternPeddler
             // For example, min 60 and max 30 always gives 60 s.
             float delay = UnityEngine.Random.Range(Mathf.Max(0f, Plugin.ChoirDelayMin.Value), UnityEngine.Mathf.Max(Plugin.ChoirDelayMin.Value, Plugin.ChoirDelayMax.Value));
             Plugin.Log.LogInfo("The Choir will begin singing in " + Mathf.RoundToInt(delay) + " s.");
-            TradeMenu.Runner.StartCoroutine(SpawnLater(delay));
+            TradeMenu.Runner.StartCoroutine(SpawnLater(delay, _day));
         }
 
         /// <summary>
-        /// Waits the rolled delay, then spawns the Choir on the server while a round is running, inside,
+        /// Waits the rolled delay, then spawns the Choir on the server while the day's round is running, inside,
         /// outside or both as configured.
         /// </summary>
-        private static System.Collections.IEnumerator SpawnLater(float delay)
+        private static System.Collections.IEnumerator SpawnLater(float delay, int day)
         {
             yield return new UnityEngine.WaitForSeconds(delay);
             StartOfRound sor = StartOfRound.Instance;
-            // Only the server spawns, and only while a round is running.
-            if (sor == null || sor.inShipPhase || sor.shipIsLeaving || Unity.Netcode.NetworkManager.Singleton == null || !Unity.Netcode.NetworkManager.Singleton.IsServer) yield break;
+            // Only the server spawns, and only while the round it was rolled for is running.
+            if (day != _day || sor == null || sor.inShipPhase || sor.shipIsLeaving || Unity.Netcode.NetworkManager.Singleton == null || !Unity.Netcode.NetworkManager.Singleton.IsServer) yield break;
             string where = (Plugin.ChoirWhere.Value ?? "Both").Trim().ToLowerInvariant();
             // "Inside and outside", with or without spaces, spawns one of each.
             if (where.Replace(" ", "") == "insideandoutside") { SpawnSomewhere(false); SpawnSomewhere(true); yield break; }

@@ -112,6 +112,23 @@ public class RoundTests
     });
 
     [Fact]
+    public void A_roll_still_pending_at_the_end_of_the_round_does_not_arrive_the_next_day() => Run(() =>
+    {
+        var g = Start("[The Choir]", "Spawn Chance = 100", "Earliest Arrival Seconds = 30", "Latest Arrival Seconds = 30",
+                      "[The Angel]", "Spawn Chance = 100", "Earliest Arrival Seconds = 30", "Latest Arrival Seconds = 30");
+        g.Land();
+        g.Run(5f);
+        g.EndDay();
+        g.Land();
+        g.Run(27f);
+        Assert.Empty(Choir.All);
+        Assert.Empty(Angel.All);
+        g.Run(5f);
+        Assert.Single(Choir.All);
+        Assert.Single(Angel.All);
+    });
+
+    [Fact]
     public void Chat_commands_summon_for_the_host_and_refuse_with_tips() => Run(() =>
     {
         var g = Start();
