@@ -57,9 +57,11 @@ static class Commands
                     .OrderBy(x => Vector3.Distance(x.transform.position, me.transform.position)).FirstOrDefault();
                 if (g == null || Vector3.Distance(g.transform.position, me.transform.position) > GameNetcodeStuff.PlayerControllerB.GrabDistance + 1f)
                     Console.WriteLine("No " + rest + " within reach.");
-                else Console.WriteLine(me.Grab(g) ? "You pick up the " + g.itemProperties.itemName + "." : "You can't pick that up.");
+                else Console.WriteLine(game.Grab(g) ? "You pick up the " + g.itemProperties.itemName + "." : "You can't pick that up.");
                 break;
-            case "slot": me.SwitchToItemSlot(int.Parse(a[0]) - 1); break;
+            case "slot":   // the switch input, a slot at a time, until it reaches the one asked for
+                for (int i = 0, n = int.Parse(a[0]) - 1; i < 4 && me.currentItemSlot != n; i++) me.SwitchItem_performed(default);
+                break;
             case "use": me.ActivateItem_performed(default); break;
             case "q": me.ItemSecondaryUse_performed(default); break;
             case "e": me.ItemTertiaryUse_performed(default); break;

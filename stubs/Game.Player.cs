@@ -132,12 +132,15 @@ namespace GameNetcodeStuff
             if (Blocked || currentlyHeldObjectServer == null || !currentlyHeldObjectServer.itemProperties.holdButtonUse) return;
             currentlyHeldObjectServer.UseItemOnClient(false);
         }
-        /// <summary>E: interacts with the trigger in reach.</summary>
+        /// <summary>E: interacts with the trigger in reach; with none, picks up the nearest item in reach that the camera looks at.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Interact_performed(InputAction.CallbackContext context)
         {
             if (Blocked || disableInteract) return;
             if (hoveringOverTrigger != null && hoveringOverTrigger.interactable) { hoveringOverTrigger.Interact(transform); return; }
+            var eye = gameplayCamera.transform;
+            Grab(FindObjectsOfType<GrabbableObject>().Where(g => !g.isHeld && Vector3.Distance(g.transform.position, transform.position) <= GrabDistance + 1f
+                && Vector3.Angle(eye.forward, g.transform.position - eye.position) < 5f).MinBy(g => Vector3.Distance(g.transform.position, eye.position)));
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ItemSecondaryUse_performed(InputAction.CallbackContext context)

@@ -471,6 +471,18 @@ namespace StandIn
             Run(Time.Step);
         }
 
+        /// <summary>Looks at an item, not at any trigger, and presses [E]; true when the local player then holds it.</summary>
+        public bool Grab(GrabbableObject item)
+        {
+            var eye = Me.gameplayCamera.transform;
+            var was = eye.localRotation;
+            eye.forward = item.transform.position - eye.position;
+            Me.hoveringOverTrigger = null;
+            Me.Interact_performed(default);
+            eye.localRotation = was;
+            return item.isHeld && item.playerHeldBy == Me;
+        }
+
         /// <summary>A left click at a spot on the screen (reaches the next frame's OnGUI).</summary>
         public void Click(Vector2 at)
         {

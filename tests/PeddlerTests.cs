@@ -99,14 +99,19 @@ public class PeddlerTests
         Assert.True(Shows("Peddler's Wares"));
         g.Me.Discard_performed(default);
         Assert.NotNull(g.Me.ItemSlots[0]);
+        Peddler.SpawnItem(Plugin.GemItem, g.Me.transform.position + g.Me.transform.forward, false);
+        g.Run(Time.Step);
+        var gem = Object.FindObjectsOfType<GreenGem>().Where(x => !x.isHeld).MinBy(x => Vector3.Distance(x.transform.position, g.Me.transform.position));
+        Assert.False(g.Grab(gem));
         g.Press("esc");
         Assert.Same(p, TradeMenu.Current);   // the press that opened it is too fresh to close it
         g.Run(.3f);
         g.Press("tab");
         Assert.Null(TradeMenu.Current);
         Assert.False(g.Me.disableMoveInput);
+        Assert.True(g.Grab(gem));
         g.Me.Discard_performed(default);
-        Assert.Null(g.Me.ItemSlots[0]);
+        Assert.Null(g.Me.ItemSlots[1]);
     });
 
     [Fact]
