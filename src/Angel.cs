@@ -1116,6 +1116,7 @@ namespace LanternPeddler
                     _fx.PlayOneShot(Bundle.Clip("angel_clunk"), vol);
                     _fx.pitch = 1f;
                     _shakeAt = Time.time;
+                    _fxStep = arg;
                     // Only the held player's camera shakes.
                     if (local != null && Player(Target) == local)
                     {
@@ -2302,6 +2303,7 @@ namespace LanternPeddler
         private void DropCarried(Vector3 at)
         {
             if (_carried == null) return;
+            Claimed.Remove(_carried);
             Net2.Item(this, 1, _carried.NetworkObjectId, at);
         }
 

@@ -64,7 +64,8 @@ namespace LanternPeddler
                 foreach (string path in wavs)
                 {
                     string key = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
-                    AudioClip clip = Wav.Load(path, key);
+                    AudioClip clip = null;
+                    try { clip = Wav.Load(path, key); } catch { }
                     if (clip == null) { Plugin.Log.LogWarning("ChoirVoice: couldn't read " + Path.GetFileName(path) + " (use 16-bit, 24-bit or float PCM .wav)."); continue; }
                     Clips[key] = clip;
                     loaded++;

@@ -1296,7 +1296,8 @@ namespace LanternPeddler
                 bool inReach = d <= radius || (sameSide && d <= radius * 2f);
                 Plugin.Log.LogInfo("Pitch Pipe: a Choir " + Mathf.RoundToInt(d) + " m away, state " + c.State + (noticed || inReach ? " - it hears it." : " - too far to hear."));
                 // A Choir that has noticed someone is calmed at any distance.
-                if (noticed || inReach) { c.Calm(seconds); calmed++; }
+                // A stunned Choir hears it but ignores it, so it isn't counted.
+                if ((noticed || inReach) && c.State != StStunned) { c.Calm(seconds); calmed++; }
             }
             Plugin.Log.LogInfo("Pitch Pipe blown: " + calmed + " of " + All.Count + " Choir(s) calmed.");
             LastPipeNote = calmed > 0 ? "The true note rings out. The Choir falls quiet."

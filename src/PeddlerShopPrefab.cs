@@ -119,6 +119,9 @@ namespace LanternPeddler
             GrabbableObject gi = null;
             if (id != 0UL && NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(id, out var no) && no != null)
                 gi = no.GetComponent<GrabbableObject>();
+            // Anyone but the host must name an item that player holds; the host cleared its own
+            // view before asking.
+            if (gi != null && sender != NetworkManager.Singleton.LocalClientId && Array.IndexOf(op.ItemSlots, gi) < 0) return;
             if (gi == null && slot >= 0 && slot < op.ItemSlots.Length) gi = op.ItemSlots[slot];
             // The sender already cleared its own view; clear it here too when the sender is someone else.
             if (sender != NetworkManager.Singleton.LocalClientId)

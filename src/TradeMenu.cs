@@ -204,6 +204,7 @@ namespace LanternPeddler
                 return;
             }
             _s = s;
+            foreach (Texture2D old in new[] { _stone, _oak, _btn, _btnHover, _btnOff, _palm, _white }) if (old != null) Object.Destroy(old);
             _stone = Noise(16, new Color(0.74f, 0.71f, 0.66f), 0.06f, 3, false);
             _oak = Noise(32, new Color(0.58f, 0.42f, 0.25f), 0.12f, 9, true);
             _btn = Noise(16, new Color(0.50f, 0.37f, 0.22f), 0.08f, 5, false);
