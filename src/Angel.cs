@@ -391,7 +391,7 @@ namespace LanternPeddler
                     if (d < 4.5f)
                     {
                         SetState(StOffer, Target);
-                        Net2.Fx(this, FxOffer, Target);
+                        AngelNet.Fx(this, FxOffer, Target);
                     }
                     break;
                 }
@@ -425,7 +425,7 @@ namespace LanternPeddler
                         else
                         {
                             SetState(StReveal, Target);
-                            Net2.Fx(this, FxCeremony, Outcome);
+                            AngelNet.Fx(this, FxCeremony, Outcome);
                         }
                         Plugin.Log.LogInfo("Angel: " + v.playerUsername + " receives " + OutcomeNames[Outcome] + ".");
                     }
@@ -440,14 +440,14 @@ namespace LanternPeddler
                     // click at 2.55 s and the drop at 2.75 s. Every other outcome resolves at 2.3
                     // s. _fxStep moves forward one step per event, so each network effect is sent
                     // exactly once. SetState sets it back to 0.
-                    if (_fxStep == 0 && e >= 2.2f) { _fxStep = 1; Net2.Fx(this, FxFlash, Outcome); }
+                    if (_fxStep == 0 && e >= 2.2f) { _fxStep = 1; AngelNet.Fx(this, FxFlash, Outcome); }
                     if (Outcome == 4)                 // Failed Ascension
                     {
-                        if (_fxStep == 1 && e >= 2.55f) { _fxStep = 2; Net2.Fx(this, FxClick, 0); }
+                        if (_fxStep == 1 && e >= 2.55f) { _fxStep = 2; AngelNet.Fx(this, FxClick, 0); }
                         if (_fxStep == 2 && e >= 2.75f)
                         {
                             _fxStep = 3;
-                            Net2.Fx(this, FxDrop, Target);
+                            AngelNet.Fx(this, FxDrop, Target);
                             Release(true);
                             SetState(StStare, -1);
                         }
@@ -464,7 +464,7 @@ namespace LanternPeddler
                             // Packs the victim index and the Favor flag into one int, and
                             // Teleported unpacks it with arg / 2 and arg & 1. Example: player 3
                             // with Favor sends 7, which decodes to player 3 with the flag set.
-                            Net2.Fx(this, FxTeleport, Target * 2 + (Outcome == 1 ? 1 : 0));
+                            AngelNet.Fx(this, FxTeleport, Target * 2 + (Outcome == 1 ? 1 : 0));
                             Release(true);
                             Bow();
                         }
@@ -486,12 +486,12 @@ namespace LanternPeddler
                     if (_fxStep < AbundanceShakes && e >= 0.45f + _fxStep * 0.33f)
                     {
                         _fxStep++;
-                        Net2.Fx(this, FxClunk, _fxStep);
+                        AngelNet.Fx(this, FxClunk, _fxStep);
                         if (_fxStep == AbundanceShakes)
                         {
                             // The copies are made once, on the last clunk.
                             int n = Duplicate(v);
-                            Net2.Fx(this, n > 0 ? FxRegister : FxConfused, n);
+                            AngelNet.Fx(this, n > 0 ? FxRegister : FxConfused, n);
                             // The hold ends 1.2 s after a successful copy, or 2.4 s after one that
                             // made nothing, so the confused sound has time to play.
                             _abundanceEnd = e + (n > 0 ? 1.2f : 2.4f);
@@ -558,7 +558,7 @@ namespace LanternPeddler
             _rolled = Roll();
             _lastVictim = Target;
             SetState(StChannel, Target);
-            Net2.Fx(this, FxGrab, Target);
+            AngelNet.Fx(this, FxGrab, Target);
         }
 
         /// <summary>
@@ -585,7 +585,7 @@ namespace LanternPeddler
         private void Bow()
         {
             SetState(StBow, Target);
-            Net2.Fx(this, FxBow, 0);
+            AngelNet.Fx(this, FxBow, 0);
         }
 
         private void Recover(float seconds)
@@ -634,7 +634,7 @@ namespace LanternPeddler
                 // Spawned 0.6 m in front of the player and 0.4 m up.
                 Vector3 at = p.transform.position + p.transform.forward * 0.6f + Vector3.up * 0.4f;
                 Peddler.SpawnItem(_saint, at, p.isInsideFactory);
-                Net2.Fx(this, FxBell, 0);
+                AngelNet.Fx(this, FxBell, 0);
                 Plugin.Log.LogInfo("Angel: left " + p.playerUsername + " a Saint die.");
             }
             catch (System.Exception e) { Plugin.Log.LogWarning("Angel Saint die: " + e.Message); }
@@ -657,7 +657,7 @@ namespace LanternPeddler
         private void Sync()
         {
             _nextSync = Time.time + 0.35f;
-            Net2.State(this);
+            AngelNet.State(this);
         }
 
         /// <summary>
@@ -903,9 +903,9 @@ namespace LanternPeddler
             // start of each later period. Example: with period 8 and window 1.5 it is loose from 8
             // to 9.5 s, 16 to 17.5 s, and so on.
             bool loose = e >= period && e % period < window;
-            if (loose != Loose) { Loose = loose; if (loose) Net2.Fx(this, FxLoose, Target); Sync(); }
+            if (loose != Loose) { Loose = loose; if (loose) AngelNet.Fx(this, FxLoose, Target); Sync(); }
 
-            if (now >= _nextBell) { _nextBell = now + Random.Range(2.5f, 6f); Net2.Fx(this, FxBell, 0); }
+            if (now >= _nextBell) { _nextBell = now + Random.Range(2.5f, 6f); AngelNet.Fx(this, FxBell, 0); }
 
             // nowhere left to go: the channelled thing puts its charge down
             if (Vector3.Distance(transform.position, _stuckAt) > 0.6f)
@@ -939,7 +939,7 @@ namespace LanternPeddler
             if (!IsServer || State != StProcession || who != Target) return;
             if (!Loose) return;
             Plugin.Log.LogInfo("Angel: its charge slipped free.");
-            Net2.Fx(this, FxSlip, Target);
+            AngelNet.Fx(this, FxSlip, Target);
             Release(true);
             Recover(Plugin.AngelRecovery.Value);
         }
@@ -1046,7 +1046,7 @@ namespace LanternPeddler
             // Only the server reacts to hits. Dropping what it carries also ends a fetch or
             // delivery.
             if (!IsServer) return;
-            Net2.Fx(this, FxHit, 0);
+            AngelNet.Fx(this, FxHit, 0);
             if (_carried != null)
             {
                 DropCarried(transform.position + transform.forward * 0.5f);
@@ -1284,7 +1284,7 @@ namespace LanternPeddler
                     // Pressing Interact only asks to break free. The server checks Loose again in
                     // TryBreakFree, so a press that arrives after the grip has closed does
                     // nothing.
-                    if (_interact != null && _interact.WasPressedThisFrame()) Net2.Free(this);
+                    if (_interact != null && _interact.WasPressedThisFrame()) AngelNet.Free(this);
                 }
                 catch { }
             }
@@ -1832,7 +1832,7 @@ namespace LanternPeddler
             // With nobody to swap with, the charge is let go with a confused sound.
             if (others.Count == 0)
             {
-                Net2.Fx(this, FxConfused, 0);
+                AngelNet.Fx(this, FxConfused, 0);
                 Release(true);
                 Bow();
                 return;
@@ -1843,7 +1843,7 @@ namespace LanternPeddler
             // Packs two player indices as Target * 64 + other. Example: target 2 and other 5 send
             // 133, and OnFxMore reads back 133 / 64 = 2 and 133 % 64 = 5. This only round-trips
             // while both indices are below 64.
-            Net2.Fx(this, FxSwap, Target * 64 + other);
+            AngelNet.Fx(this, FxSwap, Target * 64 + other);
             Release(true);
             // The other player is made immune too, not just the charge.
             Immune[other] = Time.time + Mathf.Max(0f, Plugin.AngelImmunity.Value);
@@ -1937,7 +1937,7 @@ namespace LanternPeddler
             Plugin.Log.LogInfo("Angel: it raises its arms and calls " + Player(who).playerUsername + "'s body to it.");
             SetState(StSummon, who);
             Stop();
-            Net2.Fx(this, FxSummon, who);
+            AngelNet.Fx(this, FxSummon, who);
             try
             {
                 // the body's grab item goes; the body itself is brought back
@@ -1960,7 +1960,7 @@ namespace LanternPeddler
             if (_fxStep == 0 && e >= 1.6f)
             {
                 _fxStep = 1;
-                Net2.Fx(this, FxRevive, Target);
+                AngelNet.Fx(this, FxRevive, Target);
                 SetState(StCarry, Target);
                 _carryUntil = Time.time + Mathf.Clamp(Plugin.AngelCarrySeconds.Value, 3f, 120f);
                 _stuckAt = transform.position;
@@ -2242,7 +2242,7 @@ namespace LanternPeddler
             {
                 // Kind 0 means pick up, kind 1 means put down. Each receiver applies it through
                 // OnItem.
-                Net2.Item(this, 0, g.NetworkObjectId, g.transform.position);
+                AngelNet.Item(this, 0, g.NetworkObjectId, g.transform.position);
                 _fetchTarget = null;
                 SetState(StDeliver, -1);
                 Vector3? front = MainEntranceInside();
@@ -2277,7 +2277,7 @@ namespace LanternPeddler
                 DropCarried(pile);
                 // Each delivery raises Aggro, which raises AggroK when that option is on.
                 Aggro++;
-                Net2.Fx(this, FxDeliver, Aggro);
+                AngelNet.Fx(this, FxDeliver, Aggro);
                 Plugin.Log.LogInfo("Angel: hoarded a piece of scrap by the main entrance (" + Aggro + " so far).");
                 SetState(StDrift, -1);
                 _nextHoard = now + Mathf.Max(5f, Plugin.AngelHoardSeconds.Value);
@@ -2304,7 +2304,7 @@ namespace LanternPeddler
         {
             if (_carried == null) return;
             Claimed.Remove(_carried);
-            Net2.Item(this, 1, _carried.NetworkObjectId, at);
+            AngelNet.Item(this, 1, _carried.NetworkObjectId, at);
         }
 
         /// <summary>Local receipt: find the item by its network id and pick it up or put it down.</summary>

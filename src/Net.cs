@@ -75,7 +75,7 @@ namespace LanternPeddler
             _registered.RegisterNamedMessageHandler(MsgChoir, OnChoir);
             _registered.RegisterNamedMessageHandler(MsgChoirFx, OnChoirFx);
             _registered.RegisterNamedMessageHandler(MsgChoirHit, OnChoirHit);
-            Net2.Register(_registered);
+            AngelNet.Register(_registered);
         }
 
         static bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;

@@ -21,13 +21,13 @@ namespace LanternPeddler
             if (Owner.IsServer)
                 Owner.Struck("hit by " + (playerWhoHit != null ? playerWhoHit.playerUsername : "something"));
             else
-                Net2.Hit(Owner);
+                AngelNet.Hit(Owner);
 
             return true;
         }
     }
 
-    internal static class Net2
+    internal static class AngelNet
     {
         const string MsgState = "LP_Angel";
         const string MsgFx = "LP_AngelFx";
