@@ -420,8 +420,8 @@ namespace LanternPeddler
                         // The roll is made at the touch in Connect and applied only now. Outcomes
                         // 2 and 3 have their own states, and all others go through the reveal.
                         Outcome = _rolled;
-                        if (Outcome == 2) StartProcession();
-                        else if (Outcome == 3) SetState(StAbundance, Target);
+                        if (Outcome == OProcession) StartProcession();
+                        else if (Outcome == OAbundance) SetState(StAbundance, Target);
                         else
                         {
                             SetState(StReveal, Target);
@@ -441,7 +441,7 @@ namespace LanternPeddler
                     // s. _fxStep moves forward one step per event, so each network effect is sent
                     // exactly once. SetState sets it back to 0.
                     if (_fxStep == 0 && e >= 2.2f) { _fxStep = 1; AngelNet.Fx(this, FxFlash, Outcome); }
-                    if (Outcome == 4)                 // Failed Ascension
+                    if (Outcome == OFailed)
                     {
                         if (_fxStep == 1 && e >= 2.55f) { _fxStep = 2; AngelNet.Fx(this, FxClick, 0); }
                         if (_fxStep == 2 && e >= 2.75f)
@@ -452,7 +452,7 @@ namespace LanternPeddler
                             SetState(StStare, -1);
                         }
                     }
-                    else if (Outcome == 5)            // Transfiguration
+                    else if (Outcome == OTransfig)
                     {
                         if (_fxStep == 1 && e >= 2.3f) { _fxStep = 2; Transfigure(); }
                     }
@@ -464,7 +464,7 @@ namespace LanternPeddler
                             // Packs the victim index and the Favor flag into one int, and
                             // Teleported unpacks it with arg / 2 and arg & 1. Example: player 3
                             // with Favor sends 7, which decodes to player 3 with the flag set.
-                            AngelNet.Fx(this, FxTeleport, Target * 2 + (Outcome == 1 ? 1 : 0));
+                            AngelNet.Fx(this, FxTeleport, Target * 2 + (Outcome == OFavor ? 1 : 0));
                             Release(true);
                             Bow();
                         }

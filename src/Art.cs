@@ -240,7 +240,7 @@ namespace LanternPeddler
                     tex.SetPixel(x, y, col);
                 }
             tex.Apply();
-            var sp = Sprite.Create(tex, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f), 100f);
+            var sp = Sprite.Create(tex, new Rect(0, 0, S, S), new Vector2(0.5f, 0.5f), 100f);
             sp.name = "LP_GemIcon";
             UnityEngine.Object.DontDestroyOnLoad(tex); UnityEngine.Object.DontDestroyOnLoad(sp);
             return sp;

@@ -1191,7 +1191,7 @@ namespace LanternPeddler
                     }
                     _targetLast = at;
                     // Every silenced head slows it down.
-                    float slow = Mathf.Clamp01(1f - Count(Silenced & 7) * Mathf.Clamp(Plugin.ChoirSlowPerHead.Value, 0f, 30f) / 100f);
+                    float slow = Mathf.Clamp01(1f - Count(Silenced & Hurtable) * Mathf.Clamp(Plugin.ChoirSlowPerHead.Value, 0f, 30f) / 100f);
                     // The speed follows the target's pace, but never drops below the configured
                     // minimum before slowing, and stays within 0.5 to 7 m/s.
                     _agent.speed = Mathf.Clamp(Mathf.Max(_targetSpeed, Plugin.ChoirMinSpeed.Value) * slow, 0.5f, 7f);

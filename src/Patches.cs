@@ -23,10 +23,9 @@ namespace LanternPeddler
             var mi = AccessTools.Method(typeof(RoundManager), "SpawnScrapInLevel");
             if (mi != null)
             {
-                const int runLast = 0;   // lowest priority: other patches on this method run first
                 h.Patch(mi,
-                    prefix: new HarmonyMethod(typeof(Patches), nameof(BeforeScrapSpawn)) { priority = runLast },
-                    postfix: new HarmonyMethod(typeof(Patches), nameof(AfterScrapSpawn)) { priority = runLast });
+                    prefix: new HarmonyMethod(typeof(Patches), nameof(BeforeScrapSpawn)) { priority = Priority.Last },
+                    postfix: new HarmonyMethod(typeof(Patches), nameof(AfterScrapSpawn)) { priority = Priority.Last });
             }
             Post(h, AccessTools.Method(typeof(RoundManager), "DespawnPropsAtEndOfRound"), nameof(EndOfRound));
             // Fallback once the level finishes generating: roll the day and place the Peddler if nothing did yet

@@ -302,7 +302,7 @@ namespace LanternPeddler
             var h = Hand(client);
             if (fake) h[1]++; else h[0]++;
             Net.SendHand(this, client, h[0], h[1]);
-            Net.SendFx(this, 4);
+            Net.SendFx(this, Net.FxGive);
         }
         // drops the player's real gems back as items and clears the hand
         internal void GiveBack(ulong client)
@@ -759,7 +759,7 @@ namespace LanternPeddler
                 _foe.HitEnemyOnLocalClient(force, to.normalized, null, true, -1);
             }
             catch (Exception e) { Plugin.Log.LogDebug("Peddler swing: " + e.Message); }
-            Net.SendFx(this, 5);              // local flash + "swing" sting
+            Net.SendFx(this, Net.FxSwing);              // local flash + "swing" sting
         }
 
         // ---------------------------------------------------------------
@@ -770,7 +770,7 @@ namespace LanternPeddler
             // Zero or negative damage is ignored, and so is any damage once he is dead or leaving.
             if (!IsServer || Dead || Leaving || amount <= 0) return;
             _hp -= amount;
-            Net.SendFx(this, 6);
+            Net.SendFx(this, Net.FxHurt);
             if (_hp <= 0) Die();
             else if (byPlayer) Shy(from);
         }
@@ -785,7 +785,7 @@ namespace LanternPeddler
             Combat.Forget(this);
             // Clients get fx 7, which marks him dead and plays a death sound that outlives the
             // despawn.
-            Net.SendFx(this, 7);
+            Net.SendFx(this, Net.FxDie);
             Net.SendTip("The Peddler has fallen!", "His lantern helm rolls free, dark. Somewhere inside, a torch flickers to life...");
             bool inFac = !Outdoors;
             try { SpawnItem(Plugin.RemainsItem, transform.position + Vector3.up * 0.4f, inFac); }
@@ -934,7 +934,7 @@ namespace LanternPeddler
             Leaving = true;
             _mode = Mode.Flee;
             _leaveAt = Time.time + 6f;
-            Net.SendFx(this, 2);
+            Net.SendFx(this, Net.FxLeave);
             // Off the NavMesh he just despawns after 1.5 s.
             if (_agent == null || !_agent.isOnNavMesh) { _leaveAt = Time.time + 1.5f; return; }
             _agent.isStopped = false;
@@ -962,13 +962,13 @@ namespace LanternPeddler
         {
             // The fx codes must match what the server sends: 1 buy, 2 leaving, 3 declined, 4 gem
             // received, 5 swing, 6 hurt, 7 death.
-            if (fx == 1) Play(Snd.Get("deliver", Art.Buy()), 0.9f); // the buy sting, arriving
-            else if (fx == 3) Play(Snd.Get("trade_no", Art.Knock()), 0.8f); // hand declined
-            else if (fx == 4) { Play(Snd.Jingle(), 0.7f, UnityEngine.Random.Range(1.05f, 1.2f)); Play(Snd.Get("trade_ok", Art.Buy()), 0.35f, 1.3f); } // gem into hand
-            else if (fx == 5) { _flashUntil = Time.time + 0.18f; Play(Snd.Get("trade_no", Art.Knock()), 0.9f, 0.75f); } // his swing
-            else if (fx == 6) Play(Snd.Get("hurt", Art.Knock()), 1f, UnityEngine.Random.Range(0.92f, 1.06f)); // took a hit
-            else if (fx == 7) { Dead = true; if (TradeMenu.Current == this) TradeMenu.Close(); At(Snd.Get("hurt", Art.Knock()), 1f, 0.8f); At(Snd.Get("leave", Art.Leave()), 1f, 0.7f); }   // death: hurt, then the leave sting
-            else if (fx == 2) { Leaving = true; Play(Snd.Get("leave", Art.Leave()), 0.9f); Play(Snd.Get("flee", Art.Mutter(3)), 0.9f); if (TradeMenu.Current == this) TradeMenu.Close(); } // he packs up: leave sting, then a mutter
+            if (fx == Net.FxBuy) Play(Snd.Get("deliver", Art.Buy()), 0.9f); // the buy sting, arriving
+            else if (fx == Net.FxNo) Play(Snd.Get("trade_no", Art.Knock()), 0.8f); // hand declined
+            else if (fx == Net.FxGive) { Play(Snd.Jingle(), 0.7f, UnityEngine.Random.Range(1.05f, 1.2f)); Play(Snd.Get("trade_ok", Art.Buy()), 0.35f, 1.3f); } // gem into hand
+            else if (fx == Net.FxSwing) { _flashUntil = Time.time + 0.18f; Play(Snd.Get("trade_no", Art.Knock()), 0.9f, 0.75f); } // his swing
+            else if (fx == Net.FxHurt) Play(Snd.Get("hurt", Art.Knock()), 1f, UnityEngine.Random.Range(0.92f, 1.06f)); // took a hit
+            else if (fx == Net.FxDie) { Dead = true; if (TradeMenu.Current == this) TradeMenu.Close(); At(Snd.Get("hurt", Art.Knock()), 1f, 0.8f); At(Snd.Get("leave", Art.Leave()), 1f, 0.7f); }   // death: hurt, then the leave sting
+            else if (fx == Net.FxLeave) { Leaving = true; Play(Snd.Get("leave", Art.Leave()), 0.9f); Play(Snd.Get("flee", Art.Mutter(3)), 0.9f); if (TradeMenu.Current == this) TradeMenu.Close(); } // he packs up: leave sting, then a mutter
         }
         // a one-off sound left in place, so it outlives his despawn
         private void At(AudioClip clip, float vol, float pitch)
@@ -1020,7 +1020,7 @@ namespace LanternPeddler
             _inFactory = !Outdoors;      // loot spawned in here comes out in factory rooms
             // A bad index or a departing peddler gets the "declined" sting (fx 3), and nothing
             // changes.
-            if (Leaving || offerIndex < 0 || offerIndex >= offers.Count) { Net.SendFx(this, 3); return; }
+            if (Leaving || offerIndex < 0 || offerIndex >= offers.Count) { Net.SendFx(this, Net.FxNo); return; }
             var o = offers[offerIndex];
             int[] hand = Hand(client);
             // One real gem counts as 2 halves and one fake as 1, so fakes buy at half value.
@@ -1031,12 +1031,12 @@ namespace LanternPeddler
 
             // Out of stock or too few halves is rejected before the special runs, so nothing is
             // spawned or charged.
-            if (o.Stock <= 0 || haveHalves < cost) { Net.SendFx(this, 3); return; }
+            if (o.Stock <= 0 || haveHalves < cost) { Net.SendFx(this, Net.FxNo); return; }
 
             bool ok = false;
             try { ok = Specials.Run(this, o, dropAt, PlayerOf(client)); }
             catch (Exception e) { Plugin.Log.LogWarning("Peddler trade failed: " + e); }
-            if (!ok) { Net.SendFx(this, 3); return; }        // special could not run: no payment
+            if (!ok) { Net.SendFx(this, Net.FxNo); return; }        // special could not run: no payment
 
             // Payment is taken only after Specials.Run succeeds, so a failed special costs
             // nothing. Fakes are spent first, up to the whole cost in halves. Example: price 3
@@ -1062,7 +1062,7 @@ namespace LanternPeddler
             // refresh offers have no stock to use up
             if (o.Kind != Special.Refresh) { o.Stock--; Net.SendStock(this, offerIndex, o.Stock); }
             Net.SendHand(this, client, hand[0], hand[1]);
-            Net.SendFx(this, 1);
+            Net.SendFx(this, Net.FxBuy);
         }
 
         /// <summary>

@@ -178,7 +178,7 @@ internal static class Rekindle
             var at2 = at;
             // Snaps to the navmesh within 4 units so the spawned Peddler can walk; otherwise the
             // body's spot is used as is.
-            if (UnityEngine.AI.NavMesh.SamplePosition(at, out var hit, 4f, -1)) at2 = hit.position;
+            if (UnityEngine.AI.NavMesh.SamplePosition(at, out var hit, 4f, UnityEngine.AI.NavMesh.AllAreas)) at2 = hit.position;
 
             var go = Object.Instantiate(Plugin.PeddlerPrefab, at2,
                 Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
@@ -272,10 +272,9 @@ internal static class Rekindle
         }
         src.PlayOneShot(Snd.Get("open", Art.Chime()), 0.9f * vol);
 
-        const float seconds = 4.5f;
-        for (float t = 0; t < seconds; t += Time.deltaTime)
+        for (float t = 0; t < Seconds; t += Time.deltaTime)
         {
-            float k = t / seconds;
+            float k = t / Seconds;
             // Eases in: at k = 0.5 the HD intensity is 200 + 9000 * 0.25 = 2450, reaching 9200 at
             // the end.
             if (hd != null) hd.intensity = 200f + 9000f * k * k;

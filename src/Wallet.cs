@@ -115,7 +115,7 @@ namespace LanternPeddler
             var op = sor.allPlayerScripts[who];
             // A sender of 0 (the host) may act for any player. Anyone else may only take from the
             // player they control.
-            if (op == null || (op.actualClientId != sender && sender != 0UL)) return;
+            if (op == null || (op.actualClientId != sender && sender != NetworkManager.ServerClientId)) return;
             GrabbableObject gi = null;
             if (id != 0UL && NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(id, out var no) && no != null)
                 gi = no.GetComponent<GrabbableObject>();
