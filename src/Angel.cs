@@ -1991,7 +1991,7 @@ namespace LanternPeddler
         {
             GameObject[] ns = Peddler.Nodes(false);
             StartOfRound sor = StartOfRound.Instance;
-            Vector3 best = Vector3.zero; float bestD = -1f;
+            Vector3 best = Vector3.zero; float bestScore = -1f;
             for (int t = 0; t < 24 && ns.Length > 0; t++)
             {
                 GameObject pick = ns[Random.Range(0, ns.Length)];
@@ -2009,10 +2009,10 @@ namespace LanternPeddler
                     nearOthers = Mathf.Min(nearOthers, Vector3.Distance(p.transform.position, at));
                 }
                 float score = Mathf.Min(nearOthers, 80f) + Random.value * 6f;
-                if (score > bestD) { bestD = score; best = at; }
+                if (score > bestScore) { bestScore = score; best = at; }
             }
             // If no node was found or no path exists, it wanders instead.
-            if (bestD < 0f || !TryPath(best)) Wander();
+            if (bestScore < 0f || !TryPath(best)) Wander();
         }
 
         // ------------------------------------------------------------------

@@ -154,7 +154,7 @@ namespace LanternPeddler
 
                 int st = rd.ReadByte();
                 int tgt = rd.ReadInt32();
-                int out2 = rd.ReadSByte();
+                int outcome = rd.ReadSByte();
                 bool loose = rd.ReadBoolean();
                 float el = rd.ReadSingle();
                 // The aggro byte is read only if bytes remain, so a state message without it still
@@ -163,7 +163,7 @@ namespace LanternPeddler
 
                 if (a != null && !a.IsServer)
                 {
-                    a.SetSynced(st, tgt, out2, loose, el);
+                    a.SetSynced(st, tgt, outcome, loose, el);
                     a.Aggro = aggro;
                 }
             }

@@ -678,7 +678,7 @@ namespace LanternPeddler
                     return;
                 }
                 ulong id = br.ReadUInt64();
-                PlayerControllerBLookup(sender, out int idx);
+                PlayerIndexOf(sender, out int idx);
                 if (idx < 0)
                 {
                     return;
@@ -834,7 +834,7 @@ namespace LanternPeddler
                     return;
                 }
                 Peddler p = Find(br.ReadUInt64());
-                PlayerControllerBLookup(sender, out int idx);
+                PlayerIndexOf(sender, out int idx);
                 if (p != null)
                 {
                     p.OnHit(idx >= 0 ? StartOfRound.Instance.allPlayerScripts[idx] : null);
@@ -847,7 +847,7 @@ namespace LanternPeddler
         }
 
         // Maps a sender id to a player index, or -1 when there is none.
-        static void PlayerControllerBLookup(ulong client, out int idx)
+        static void PlayerIndexOf(ulong client, out int idx)
         {
             idx = -1;
             if (StartOfRound.Instance == null || StartOfRound.Instance.ClientPlayerList == null)
@@ -905,15 +905,15 @@ namespace LanternPeddler
 
         internal static BinaryReader Read(FastBufferReader r)
         {
-            byte[] len = new byte[4];
-            r.ReadBytesSafe(ref len, 4);
-            int data = BitConverter.ToInt32(len, 0);
-            if (data < 0 || data > 4096)
+            byte[] lenBytes = new byte[4];
+            r.ReadBytesSafe(ref lenBytes, 4);
+            int length = BitConverter.ToInt32(lenBytes, 0);
+            if (length < 0 || length > 4096)
             {
                 return null;
             }
-            byte[] bytes = new byte[data];
-            r.ReadBytesSafe(ref bytes, data);
+            byte[] bytes = new byte[length];
+            r.ReadBytesSafe(ref bytes, length);
             return new BinaryReader(new MemoryStream(bytes));
         }
     }

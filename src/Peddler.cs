@@ -527,10 +527,10 @@ namespace LanternPeddler
             }
 
             // flame: brightens with the local player's gems
-            int gold = Wallet.Gems(Local);
+            int gems = Wallet.Gems(Local);
             // The lamp scales from 1x with no gems up to 4.5x at 10 or more gems. Example: 4 gems
             // give 1 + 1.4 = 2.4.
-            float target = 1f + 0.35f * Mathf.Min(gold, 10);
+            float target = 1f + 0.35f * Mathf.Min(gems, 10);
             _flicker = Mathf.Lerp(_flicker, target, dt * 2f);
             // The network id seeds the noise so several peddlers don't flicker in step.
             float now = _flicker * (0.86f + 0.14f * Mathf.PerlinNoise(t * 3.1f, NetworkObjectId * 0.37f));
@@ -831,8 +831,8 @@ namespace LanternPeddler
             foreach (var p in s.allPlayerScripts)
             {
                 if (p == null || !p.isPlayerControlled || p.isPlayerDead) continue;
-                float bearing = Vector3.Distance(p.transform.position, transform.position);
-                if (bearing < bd) { bd = bearing; best = p; }
+                float dist = Vector3.Distance(p.transform.position, transform.position);
+                if (dist < bd) { bd = dist; best = p; }
             }
             return best;
         }
@@ -867,7 +867,7 @@ namespace LanternPeddler
         // the first ghost presently in the round, or null
         private EnemyAI GhostAbout()
         {
-            if (!Plugin.FleeHerobrine.Value || RoundManager.Instance == null || RoundManager.Instance.SpawnedEnemies == null) return null;
+            if (!Plugin.ScaredOfGhosts.Value || RoundManager.Instance == null || RoundManager.Instance.SpawnedEnemies == null) return null;
             EnemyAI best = null;
             foreach (var e in RoundManager.Instance.SpawnedEnemies)
                 if (IsGhost(e)) { best = e; break; }

@@ -35,7 +35,7 @@ public class Plugin : BaseUnityPlugin
     internal static ConfigEntry<bool> PipeSpawns = null!;
     internal static ConfigEntry<string> ChoirWhere = null!;
     internal static BepInEx.Configuration.ConfigEntry<string> Ghosts = null!, Roams = null!, Offers = null!;
-    internal static BepInEx.Configuration.ConfigEntry<bool> SpawnNoLoot = null!, FleeHerobrine = null!, ChatCommand = null!, Fights = null!;
+    internal static BepInEx.Configuration.ConfigEntry<bool> SpawnNoLoot = null!, ScaredOfGhosts = null!, ChatCommand = null!, Fights = null!;
     internal static BepInEx.Configuration.ConfigEntry<float> Volume = null!, BellRadius = null!, BellSeconds = null!, DowserRange = null!, GildSeconds = null!, GildBonus = null!, SeedSeconds = null!, FlaskSeconds = null!;
     private static readonly System.Collections.Generic.Dictionary<Special, BepInEx.Configuration.ConfigEntry<int>> Prices = new();
 
@@ -55,7 +55,7 @@ public class Plugin : BaseUnityPlugin
         SpecialsShown = Config.Bind("Peddler", "Special Trades Per Peddler", 4, "How many special trades (lantern, bell, charm, care package, couriers...) each Peddler carries.");
         ItemsShown = Config.Bind("Peddler", "Plain Items Per Peddler", 2, "How many ordinary items from the Offer List each Peddler also carries.");
         Offers = Config.Bind("Peddler", "Offer List", "Stun grenade:2, Flashlight:1, Pro-flashlight:2, Shovel:2, TZP-Inhalant:2, Walkie-talkie:1, Spray paint:1, Lockpicker:3, Zap gun:4, Extension ladder:3, Radar-booster:3, Jetpack:8, Shotgun:8, Ammo:2, M1911:6, M1911 Mag:2", "Items the Peddler can offer, as 'Item name:price in gems'. Items that aren't in your game are skipped.");
-        FleeHerobrine = Config.Bind("Peddler", "Scared Of Ghosts", true, "The Peddler packs up and leaves (with a note) as soon as a ghost turns up on the moon.");
+        ScaredOfGhosts = Config.Bind("Peddler", "Scared Of Ghosts", true, "The Peddler packs up and leaves (with a note) as soon as a ghost turns up on the moon.");
         Ghosts = Config.Bind("Peddler", "Ghosts", "Football, Herobrine, Girl, DressGirlAI, HerobrineAI", "Creatures that scare him off, by enemy name or AI class name, comma separated. Girl / DressGirlAI is the Ghost Girl.");
         Volume = Config.Bind("Peddler", "Volume", 1f, "Volume of the Peddler's sounds.");
         ChatCommand = Config.Bind("Peddler", "Summon Chat Command", true, "The host can type /peddler in chat to summon a Peddler in front of them.");

@@ -97,7 +97,7 @@ namespace LanternPeddler
             var pool = new System.Collections.Generic.List<Plugin.ItemOffer>(Plugin.Pool());
             // At most 6 store items, even if the config asks for more.
             int m = Mathf.Clamp(Plugin.ItemsShown.Value, 0, 6);
-            for (int i2 = 0; i2 < m && pool.Count > 0; i2++)
+            for (int i = 0; i < m && pool.Count > 0; i++)
             {
                 int idx = rng.Next(pool.Count);
                 var o = pool[idx]; pool.RemoveAt(idx);

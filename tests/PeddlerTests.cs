@@ -329,7 +329,7 @@ public class PeddlerTests
         g.Spawn("Girl");
         g.Run(3f);
         Assert.Single(Peddler.All);
-        Plugin.FleeHerobrine.Value = true;
+        Plugin.ScaredOfGhosts.Value = true;
         p.transform.position += Vector3.up * 30f;
         g.Run(2.5f);
         Assert.Empty(Peddler.All);
