@@ -184,7 +184,7 @@ namespace LanternPeddler
                     head.SetParent(neck, false);
                     head.localPosition = new Vector3((h - 1) * 0.28f, 0.15f + (h == 1 ? 0.15f : 0f), 0.2f);
                     Art.Box(head, "Skull", Vector3.zero, new Vector3(0.2f, 0.28f, 0.2f), new Color(0.75f, 0.72f, 0.65f), 0f, 0.25f, default);
-                    Transform mo = Art.Box(head, "Mouth" + h, new Vector3(0f, -0.05f, 0.1f), new Vector3(0.07f, 0.12f, 0.02f), Color.black, 0f, 0.25f, default);
+                    Art.Box(head, "Mouth" + h, new Vector3(0f, -0.05f, 0.1f), new Vector3(0.07f, 0.12f, 0.02f), Color.black, 0f, 0.25f, default);
                 }
             }
             _model = m.transform;
@@ -546,12 +546,12 @@ namespace LanternPeddler
             System.Text.StringBuilder seen = new System.Text.StringBuilder();
             foreach (SkinnedMeshRenderer smr in _disguise.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
-                int live = smr.sharedMesh != null ? smr.sharedMesh.vertexCount : 0;
-                seen.Append(" [" + smr.name + " on=" + (smr.enabled && smr.gameObject.activeInHierarchy) + " v=" + live + " bones=" + (smr.bones != null ? smr.bones.Length : 0) + " root=" + (smr.rootBone != null ? smr.rootBone.name : "-") + "]");
+                int vertexCount = smr.sharedMesh != null ? smr.sharedMesh.vertexCount : 0;
+                seen.Append(" [" + smr.name + " on=" + (smr.enabled && smr.gameObject.activeInHierarchy) + " v=" + vertexCount + " bones=" + (smr.bones != null ? smr.bones.Length : 0) + " root=" + (smr.rootBone != null ? smr.rootBone.name : "-") + "]");
                 // Only a skinned mesh that is switched on and has at least eight bones can carry
                 // the walk; the largest such mesh is used.
                 if (!smr.enabled || !smr.gameObject.activeInHierarchy || smr.bones == null || smr.bones.Length < 8) continue;
-                if (wear == null || live > wear.sharedMesh.vertexCount) wear = smr;
+                if (wear == null || vertexCount > wear.sharedMesh.vertexCount) wear = smr;
             }
             Plugin.Log.LogInfo("Choir: suit meshes:" + seen);
             int found = 0;
@@ -619,10 +619,10 @@ namespace LanternPeddler
             }
 
             // Record the rest pose once, so it can be put back exactly.
-            StringBuilder found2 = new StringBuilder();
+            StringBuilder limbNames = new StringBuilder();
             for (int k = 0; k < _limb.Length; k++)
-                if (_limb[k] != null) { _limbRest[k] = _limb[k].localRotation; found2.Append(_limb[k].name + " "); }
-            Plugin.Log.LogInfo("Choir: limb bones (" + found + "/8) from '" + (wear != null ? wear.name : "none") + "': " + found2);
+                if (_limb[k] != null) { _limbRest[k] = _limb[k].localRotation; limbNames.Append(_limb[k].name + " "); }
+            Plugin.Log.LogInfo("Choir: limb bones (" + found + "/8) from '" + (wear != null ? wear.name : "none") + "': " + limbNames);
             // Keep the suit's mesh updating even when Unity thinks it is off screen.
             if (wear != null) wear.updateWhenOffscreen = true;
         }
@@ -1276,9 +1276,6 @@ namespace LanternPeddler
         internal static int CalmAround(Vector3 at, float radius, float seconds, PlayerControllerB blower)
         {
             int calmed = 0;
-            int me = -1;
-            StartOfRound sor = StartOfRound.Instance;
-            if (blower != null && sor != null) me = Array.IndexOf(sor.allPlayerScripts, blower);
             float nearest = float.MaxValue;
             // The loop runs over a copy of the list.
             foreach (Choir c in All.ToArray())
@@ -1441,7 +1438,7 @@ namespace LanternPeddler
             int best = -1;
             // Starting at the range means only players within it are considered, and each closer
             // one replaces the last.
-            float best_d = range;
+            float bestDist = range;
             for (int i = 0; i < sor.allPlayerScripts.Length; i++)
             {
                 PlayerControllerB p = sor.allPlayerScripts[i];
@@ -1449,12 +1446,12 @@ namespace LanternPeddler
                 if (p.isInsideFactory == Outside) continue;               // it cannot be reached through a door
 
                 float d = Vector3.Distance(transform.position, p.transform.position);
-                if (d > best_d) continue;
+                if (d > bestDist) continue;
 
                 // Within 4 m it notices a player even through a wall.
                 if (d > 4f && !CanSee(p, range)) continue;
 
-                best_d = d;
+                bestDist = d;
                 best = i;
             }
             return best;

@@ -196,8 +196,8 @@ public class ChoirBloom
                 }
 
             // Pivot each plate at the middle of its bottom edge, so it can fall outward.
-            float keep = g * 90f * Mathf.Deg2Rad;
-            Vector3 across = new Vector3(Mathf.Sin(keep), 0, Mathf.Cos(keep));
+            float plateAngle = g * 90f * Mathf.Deg2Rad;
+            Vector3 across = new Vector3(Mathf.Sin(plateAngle), 0, Mathf.Cos(plateAngle));
             float reach = 0, reachN = 0;
             // Only vertices within 0.06 of the plate's lowest point count as its bottom edge.
             // Their average outward distance along the plate's compass direction becomes the
@@ -237,16 +237,16 @@ public class ChoirBloom
             mesh.SetTriangles(iT, 1);
             mesh.RecalculateBounds();
 
-            GameObject half = new GameObject("Petal" + g);
-            half.layer = h.gameObject.layer;
-            half.transform.SetParent(h, false);
+            GameObject petal = new GameObject("Petal" + g);
+            petal.layer = h.gameObject.layer;
+            petal.transform.SetParent(h, false);
             // The vertices were shifted back by the same offset, so the plate sits where it was,
             // but it now rotates about its hinge.
-            half.transform.localPosition = shift;
-            half.AddComponent<MeshFilter>().sharedMesh = mesh;
-            MeshRenderer mr = half.AddComponent<MeshRenderer>();
+            petal.transform.localPosition = shift;
+            petal.AddComponent<MeshFilter>().sharedMesh = mesh;
+            MeshRenderer mr = petal.AddComponent<MeshRenderer>();
             mr.sharedMaterials = new[] { outer, inner != null ? inner : outer };
-            petalsOut[g] = half.transform;
+            petalsOut[g] = petal.transform;
         }
         return h;
     }

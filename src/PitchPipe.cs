@@ -158,7 +158,7 @@ internal class PitchPipe : WareItem
             fn.Drift = camT.right * Random.Range(-0.18f, 0.18f) + Vector3.up * 0.45f + camT.forward * 0.12f;
             fn.Spin = Random.Range(-25f, 25f);
             // Notes are halved for the holder because they float close to the camera.
-            fn.Big = (note == NoteAt.Length - 1 ? 1.35f : Random.Range(0.8f, 1.05f)) * (local ? 0.5f : 0.9f);
+            fn.Size = (note == NoteAt.Length - 1 ? 1.35f : Random.Range(0.8f, 1.05f)) * (local ? 0.5f : 0.9f);
         }
         catch (System.Exception e) { Plugin.Log.LogWarning("Flute note: " + e.Message); }
     }
@@ -188,12 +188,12 @@ internal class PitchPipe : WareItem
         }
 
         _blown++;
-        int used2 = Plugin.PipeUses.Value;
-        if (used2 > 0 && _blown >= used2) StartCoroutine(SpentAfterBlow());
+        int maxUses = Plugin.PipeUses.Value;
+        if (maxUses > 0 && _blown >= maxUses) StartCoroutine(SpentAfterBlow());
         if (playerHeldBy == Peddler.Local && HUDManager.Instance != null)
         {
             // For example, with 5 uses and 4 blown, this reads "1 tune left in it."
-            string bits = used2 <= 0 ? string.Empty : _blown >= used2 ? "That was its last tune." : ((used2 - _blown) + (used2 - _blown == 1 ? " tune" : " tunes") + " left in it.");
+            string bits = maxUses <= 0 ? string.Empty : _blown >= maxUses ? "That was its last tune." : ((maxUses - _blown) + (maxUses - _blown == 1 ? " tune" : " tunes") + " left in it.");
             string text = (line ?? string.Empty) + (line != null && bits != string.Empty ? " " : string.Empty) + bits;
             if (text != string.Empty) HUDManager.Instance.DisplayTip("Pitch Flute", text, false, false, "LC_Tip1");
         }
@@ -218,7 +218,7 @@ internal class FloatingNote : MonoBehaviour
     internal Vector3 Drift;
     internal float Spin;
     float _t;
-    internal float Big = 1f;
+    internal float Size = 1f;
     void Update()
     {
         const float life = 1.5f;
@@ -229,7 +229,7 @@ internal class FloatingNote : MonoBehaviour
         // Overshoots to 1.15 in 0.12 s, then settles to 1 by 0.27 s.
         float s = _t < 0.12f ? Mathf.SmoothStep(0f, 1.15f, _t / 0.12f) : Mathf.Lerp(1.15f, 1f, Mathf.Clamp01((_t - 0.12f) / 0.15f));
         // Shrinks to nothing over the last 35 % of its life, from 0.975 s to 1.5 s.
-        transform.localScale = Vector3.one * Big * s * (k > 0.65f ? 1f - (k - 0.65f) / 0.35f : 1f);
+        transform.localScale = Vector3.one * Size * s * (k > 0.65f ? 1f - (k - 0.65f) / 0.35f : 1f);
         Camera cam = Camera.main;
         Vector3 toEye = (cam != null ? cam.transform.position : Cam != null ? Cam.position : transform.position + Vector3.forward) - transform.position;
         // Turns only about the vertical axis, so the note stays upright.
