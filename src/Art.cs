@@ -437,9 +437,9 @@ namespace LanternPeddler
             if (_pipe != null) return _pipe;
             // A fixed seed gives the same breath noise on every run and every client.
             var rnd = new System.Random(11);
-            const int seed = 8192;
-            var seedPulse = new float[seed];
-            for (int i = 0; i < seed; i++) seedPulse[i] = (float)rnd.NextDouble() * 2f - 1f;
+            const int noiseLen = 8192;
+            var noise = new float[noiseLen];
+            for (int i = 0; i < noiseLen; i++) noise[i] = (float)rnd.NextDouble() * 2f - 1f;
             Func<float, float> f = t =>
             {
                 // Rises over the first 0.09 s and fades over the last 0.6 s, reaching zero at the
@@ -452,7 +452,7 @@ namespace LanternPeddler
                 // Each harmonic falls off as 1/k, with even harmonics a further 2.2 times weaker.
                 for (int k = 1; k <= 9; k++) tone += Mathf.Sin(phase * k) / (k * (k % 2 == 0 ? 2.2f : 1f));
                 // The noise table repeats every 8192 samples, about 0.19 s.
-                float breath = seedPulse[(int)(t * rate) % seed] * (0.12f * Mathf.Exp(-t * 7f) + 0.025f);
+                float breath = noise[(int)(t * rate) % noiseLen] * (0.12f * Mathf.Exp(-t * 7f) + 0.025f);
                 return env * (0.32f * tone + breath);
             };
             _pipe = Make("LP_PitchPipe", 2.4f, f);
@@ -486,11 +486,11 @@ namespace LanternPeddler
         {
             // The noise table is rebuilt on every call, but only the first call's table is
             // captured into the cached clip.
-            System.Random rnd = new System.Random(7); const int seed = 4096;
-            var seedPulse = new float[seed];
-            for (int i = 0; i < seed; i++) seedPulse[i] = (float)rnd.NextDouble() * 2f - 1f;
+            System.Random rnd = new System.Random(7); const int noiseLen = 4096;
+            var noise = new float[noiseLen];
+            for (int i = 0; i < noiseLen; i++) noise[i] = (float)rnd.NextDouble() * 2f - 1f;
             return _knock ?? (_knock = Make("LP_Knock", 0.25f, t =>
-                Mathf.Exp(-t * 38f) * (0.5f * Mathf.Sin(6.2831853f * 190f * t) + 0.3f * seedPulse[(int)(t * 44100f) % seed] * Mathf.Exp(-t * 90f))));
+                Mathf.Exp(-t * 38f) * (0.5f * Mathf.Sin(6.2831853f * 190f * t) + 0.3f * noise[(int)(t * 44100f) % noiseLen] * Mathf.Exp(-t * 90f))));
         }
 
         // A short burst of mutter: tones shaped into syllable-like blobs, one of four fixed variants.

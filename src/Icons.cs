@@ -475,7 +475,6 @@ namespace LanternPeddler
             // Clamp stops opposite edges from sampling each other and bleeding colour across the
             // border.
             t.wrapMode   = TextureWrapMode.Clamp;
-            cached = t;
 
             // default(Color32) has alpha 0, so every cell that is never written stays fully
             // transparent.

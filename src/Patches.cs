@@ -302,7 +302,7 @@ namespace LanternPeddler
             // If nothing could be placed 8 m ahead, try closer.
             if (choir == null) choir = Choir.SpawnAt(me.transform.position + me.transform.forward * 3f);
             // The pipe is only tried when the Choir actually spawned.
-            bool pipe = choir != null && Plugin.PipeSpawns.Value && PipeInView(me);
+            bool pipe = choir != null && Plugin.PipeSpawns.Value && DropPipeInView(me);
             hud.DisplayTip("The Choir", choir == null ? "No room for it here."
                 : pipe ? "Somewhere ahead, three voices begin to sing... A Pitch Flute lies at your feet."
                        : "Somewhere ahead, three voices begin to sing...");
@@ -330,7 +330,7 @@ namespace LanternPeddler
 
         /// <summary>Drops the pipe just ahead of the player (on the navmesh, on the ground, in view), else at the player's feet;
         /// false means the item isn't registered or the spawn failed.</summary>
-        private static bool PipeInView(PlayerControllerB me)
+        private static bool DropPipeInView(PlayerControllerB me)
         {
             try
             {
@@ -340,7 +340,7 @@ namespace LanternPeddler
                 // is used.
                 var facing = me.transform.forward; facing.y = 0f; facing = facing.sqrMagnitude > 0.01f ? facing.normalized : Vector3.forward;
                 int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
-                Vector3 meFoot = me.transform.position, best = meFoot;
+                Vector3 best = me.transform.position;
                 // Try a bit ahead first, then closer; keep the first spot on the navmesh
                 // that the player's eye can see without a wall in between
                 foreach (var aheadDist in new float[] { 1.3f, 0.9f, 0.5f })

@@ -109,8 +109,8 @@ internal class PeddlerRemains : GrabbableObject
         }
 
         // Shoulder-sling: a smaller body carried like a bundle.
-        const float height = 0.55f;
-        _model.localScale = Vector3.one * height;
+        const float slingScale = 0.55f;
+        _model.localScale = Vector3.one * slingScale;
         _model.localRotation = Quaternion.Euler(-90f, 0f, 0f); // body's long axis onto forward
         _model.localPosition = new Vector3(0f, 0.12f, 0.5f);
 
@@ -123,11 +123,9 @@ internal class PeddlerRemains : GrabbableObject
         if (parentObject == playerHeldBy.localItemHolder && playerHeldBy.gameplayCamera != null)
         {
             var cam = playerHeldBy.gameplayCamera.transform;
-            // Despite the name this is the flattened camera forward, so the body sits 0.55 ahead
-            // of the view at chest height.
-            var back = Vector3.ProjectOnPlane(cam.forward, Vector3.up).normalized;
+            var viewForward = Vector3.ProjectOnPlane(cam.forward, Vector3.up).normalized;
             transform.SetPositionAndRotation(
-                playerHeldBy.transform.position + Vector3.up * 0.95f + back * 0.55f,
+                playerHeldBy.transform.position + Vector3.up * 0.95f + viewForward * 0.55f,
                 Quaternion.LookRotation(facing, Vector3.up));
         }
         else
@@ -175,12 +173,12 @@ internal static class Rekindle
             // Only while still down on the moon.
             if (StartOfRound.Instance == null || StartOfRound.Instance.inShipPhase) yield break;
 
-            var at2 = at;
+            var spawnAt = at;
             // Snaps to the navmesh within 4 units so the spawned Peddler can walk; otherwise the
             // body's spot is used as is.
-            if (UnityEngine.AI.NavMesh.SamplePosition(at, out var hit, 4f, UnityEngine.AI.NavMesh.AllAreas)) at2 = hit.position;
+            if (UnityEngine.AI.NavMesh.SamplePosition(at, out var hit, 4f, UnityEngine.AI.NavMesh.AllAreas)) spawnAt = hit.position;
 
-            var go = Object.Instantiate(Plugin.PeddlerPrefab, at2,
+            var go = Object.Instantiate(Plugin.PeddlerPrefab, spawnAt,
                 Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
             var peddler = go.GetComponent<Peddler>();
             peddler.Outdoors = true;
@@ -192,7 +190,7 @@ internal static class Rekindle
                 Plugin.HourglassItem, Plugin.StewItem, Plugin.SeedItem, Plugin.FlaskItem, Plugin.CompassItem };
             // An item may be null, then no gift spawns and the tip just says "gift".
             var gift = pool[Random.Range(0, pool.Length)];
-            if (gift != null) Peddler.SpawnItem(gift, at2 + go.transform.forward * 0.7f + Vector3.up * 0.9f, false);
+            if (gift != null) Peddler.SpawnItem(gift, spawnAt + go.transform.forward * 0.7f + Vector3.up * 0.9f, false);
 
             Net.SendTip("The Peddler rises from the embers!",
                 "\"I owe you one, friends.\" He leaves you a " + (gift != null ? gift.itemName : "gift") + ".");

@@ -359,10 +359,10 @@ namespace LanternPeddler
             float panelW = colW + leftW + colW + rightW + colW;
             // Rounding up gives pocket rows: 4 slots make 1 row and 5 make 2. There is always at
             // least one row, so the panel height never collapses.
-            int tiles = Mathf.Max(1, (items.Length + Cols - 1) / Cols);
+            int pocketRows = Mathf.Max(1, (items.Length + Cols - 1) / Cols);
             float slotR = (rightW - (Cols - 1) * 8 * s) / Cols;
             float handH = 34f * s + 190f * s + 12f * s + 52f * s;
-            float poolH = 22f * s + 34f * s + tiles * (slotR + 8f * s);
+            float poolH = 22f * s + 34f * s + pocketRows * (slotR + 8f * s);
             // An empty offer list still reserves one row, for the "pack is empty" line.
             float contentH = Mathf.Max(offers.Count, 1) * (rowH + rowGap);
             // The panel is as tall as the taller of its two columns: the offers, or the hand plus
@@ -383,15 +383,15 @@ namespace LanternPeddler
             float yRow = panel.y + titleH + colW * 0.6f;
 
             // ----- left: the offers -----
-            float rows = yRow;
+            float rowY = yRow;
             if (offers.Count == 0)
             {
-                Text(new Rect(panel.x + colW, rows, leftW, rowH), "His pack is empty today.", _small, Ink, false);
+                Text(new Rect(panel.x + colW, rowY, leftW, rowH), "His pack is empty today.", _small, Ink, false);
             }
             for (int i = 0; i < offers.Count; i++)
             {
                 Offer o = offers[i];
-                Rect row = new Rect(panel.x + colW, rows, leftW, rowH);
+                Rect row = new Rect(panel.x + colW, rowY, leftW, rowH);
                 float x = row.x;
 
                 // price: pixel slot + gem icon + count
@@ -455,7 +455,7 @@ namespace LanternPeddler
                         Buy(i);
                     }
                 }
-                rows += rowH + rowGap;
+                rowY += rowH + rowGap;
             }
 
             // ----- right: his hand and your pockets -----
@@ -477,8 +477,8 @@ namespace LanternPeddler
             int[] held = Current.Hand(Net.Me);
             // The hand draws at most 15 gem icons, stacked as a pyramid of 5, 4, 3, 2 and 1.
             // Anything beyond 15 still counts toward the price but is not drawn.
-            int held5 = Mathf.Min(held[0] + held[1], 15);
-            for (int i = 0; i < held5; i++)
+            int gemsShown = Mathf.Min(held[0] + held[1], 15);
+            for (int i = 0; i < gemsShown; i++)
             {
                 // Layer, start index and column count must stay in step with each other. Indices
                 // 0–4 form the bottom row, 5–8 the next, 9–11, then 12–13, and 14 sits on top.

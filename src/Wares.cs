@@ -123,12 +123,10 @@ namespace LanternPeddler
             _lastHand = hand;
             _since += dt;
 
-            var press = Vector3.zero;
-
             if (_hang != null)
             {
                 // ---- rigid body with gravity, pivoting on the hand ------------------
-                Vector3 pivot = hand + press;
+                Vector3 pivot = hand;
 
                 if (!_sim)
                 {
@@ -441,14 +439,14 @@ namespace LanternPeddler
         static PlayerControllerB NearestFriend(PlayerControllerB me)
         {
             PlayerControllerB best = null;
-            float each = float.MaxValue;
+            float bestDist = float.MaxValue;
             foreach (var q in StartOfRound.Instance.allPlayerScripts)
             {
                 // Dead and uncontrolled player slots are skipped, so the charm only goes to
                 // active, living teammates.
                 if (q == null || q == me || !q.isPlayerControlled || q.isPlayerDead) continue;
                 float d = Vector3.Distance(q.transform.position, me.transform.position);
-                if (d < each) { each = d; best = q; }
+                if (d < bestDist) { bestDist = d; best = q; }
             }
             return best;
         }
