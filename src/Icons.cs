@@ -249,7 +249,7 @@ namespace LanternPeddler
         /// <summary>
         /// The handle needs all 16 columns, so the body sits left of centre to leave room for it.
         /// </summary>
-        internal static readonly string[] Flute = // Spore Pipe (round body)
+        internal static readonly string[] Flute = // Pitch Flute (round body)
         {
             "....bBBBBb......",
             "..bBUUUUUUBb....",

@@ -1046,7 +1046,7 @@ namespace LanternPeddler
             if ((cost - fHalves & 1) == 1) fHalves--;
             int rGems = (cost - fHalves) / 2;
             // If the hand is short on real gems, every real gem is used and fakes cover the rest.
-            // The cost check at 918 already guarantees that real*2 + fake >= cost, so this top-up
+            // The cost check above already guarantees that real*2 + fake >= cost, so this top-up
             // always closes the gap.
             if (rGems > hand[0])                         // not enough real: top up with fakes
             {

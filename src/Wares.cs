@@ -214,7 +214,7 @@ namespace LanternPeddler
         }
     }
 
-    // ---------------------------------------------------------------- 1
+    // ---------------- Peddler's Lantern ----------------
 
     /// <summary>A plain, flame-lit lantern that flickers while it is out of the pocket.</summary>
     class PeddlerLantern : WareItem
@@ -290,7 +290,7 @@ namespace LanternPeddler
         }
     }
 
-    // ---------------------------------------------------------------- 2
+    // ---------------- Stillness Bell ----------------
 
     /// <summary>
     /// A hand bell. Rung once, it makes a noise and stuns every stunnable enemy within its radius.
@@ -350,7 +350,7 @@ namespace LanternPeddler
         }
     }
 
-    // ---------------------------------------------------------------- 3
+    // ---------------- Rift Charm ----------------
 
     /// <summary>
     /// A charm on a cord. One use: it sends the holder to the nearest living teammate, or to the
@@ -482,7 +482,7 @@ namespace LanternPeddler
         }
     }
 
-    // ---------------------------------------------------------------- 4
+    // ---------------- Loot Dowser ----------------
 
     /// <summary>
     /// A two-pronged loot dowser. Held, it beeps faster the nearer the scrap and its tip glows
